@@ -1,0 +1,6 @@
+using System;
+
+/// <summary>Marks code that coverage measurement leaves out.</summary>
+public class CoverageExcludeAttribute : Attribute
+{
+}

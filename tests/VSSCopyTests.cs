@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using WelmeVio.GetOpt;
+using WelmeVio.Replicator;
+using WelmeVio.Traverser;
+using Xunit;
+using Program = WelmeVio.VSSCopy.Program;
+
+namespace Tests
+{
+	/// <summary>The jobs of VSSCopy, each run through Program.Main on a tree made for it.</summary>
+	[Collection("Console")]
+	public class VSSCopyTests : IDisposable
+	{
+		private string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "vsscopy-" + Guid.NewGuid().ToString("N"));
+		private string src, dst;
+
+		public VSSCopyTests()
+		{
+			src = System.IO.Path.Combine(root, "src");
+			dst = System.IO.Path.Combine(root, "dst");
+			Directory.CreateDirectory(System.IO.Path.Combine(src, "sub"));
+			File.WriteAllText(System.IO.Path.Combine(src, "a.txt"), "alpha");
+			File.WriteAllText(System.IO.Path.Combine(src, "sub", "b.txt"), "beta");
+			Environment.SetEnvironmentVariable("WELMEVIO_STUBS", System.IO.Path.Combine(root, "stubs"));
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(root, true);
+		}
+
+		private string S(string relative) { return System.IO.Path.Combine(src, relative); }
+		private string D(string relative) { return System.IO.Path.Combine(dst, relative); }
+
+		private string Run(int expectedCode, params string[] args)
+		{
+			TextWriter saved = Console.Out;
+			StringWriter output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				Assert.Equal(expectedCode, Program.Main(args));
+			}
+			finally
+			{
+				Console.SetOut(saved);
+			}
+			return output.ToString();
+		}
+
+		[Fact]
+		public void ReplicatesTreeKeepingTimesAndSkipsUnchangedFiles()
+		{
+			File.SetLastWriteTimeUtc(S("a.txt"), new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc));
+			Assert.Equal("", Run(0, src, dst));
+			Assert.Equal("alpha", File.ReadAllText(D("a.txt")));
+			Assert.Equal("beta", File.ReadAllText(D("sub/b.txt")));
+			Assert.Equal(new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc), File.GetLastWriteTimeUtc(D("a.txt")));
+
+			// Same length and time count as identical, so a tampered copy stays; -f copies it again.
+			File.WriteAllText(D("a.txt"), "ALPHA");
+			File.SetLastWriteTimeUtc(D("a.txt"), File.GetLastWriteTimeUtc(S("a.txt")));
+			Run(0, src, dst);
+			Assert.Equal("ALPHA", File.ReadAllText(D("a.txt")));
+			string log = Run(0, "--always-copy", "-v", src, dst);
+			Assert.Equal("alpha", File.ReadAllText(D("a.txt")));
+			Assert.Contains("Copying " + S("sub/b.txt"), log);
+
+			File.WriteAllText(S("a.txt"), "alpha2");
+			log = Run(0, "-v", src, dst);
+			Assert.Equal("alpha2", File.ReadAllText(D("a.txt")));
+			Assert.Contains("Copying " + S("a.txt") + " to " + D("a.txt"), log);
+			Assert.Contains("Skipping " + S("sub/b.txt") + " (unchanged)", log);
+		}
+
+		[Fact]
+		public void ArchiveBitSelectsAndClearIsUndoneByAWrite()
+		{
+			Assert.True(ArchiveBit.IsSet(S("a.txt")));
+			Run(0, "-c", src, dst);
+			Assert.False(ArchiveBit.IsSet(S("a.txt")));
+			Assert.False(ArchiveBit.IsSet(S("sub/b.txt")));
+
+			File.WriteAllText(S("a.txt"), "alpha, changed");
+			File.WriteAllText(S("sub/b.txt"), "beta, changed");
+			ArchiveBit.Clear(S("sub/b.txt"));
+			string log = Run(0, "-a", "-v", src, dst);
+			Assert.Equal("alpha, changed", File.ReadAllText(D("a.txt")));
+			Assert.Equal("beta", File.ReadAllText(D("sub/b.txt")));
+			Assert.Contains("Skipping " + S("sub/b.txt") + " (archive bit not set)", log);
+			Assert.True(ArchiveBit.IsSet(S("a.txt")));
+		}
+
+		[Fact]
+		public void DeleteRemovesWhatTheSourceLacks()
+		{
+			Directory.CreateDirectory(D("old"));
+			File.WriteAllText(D("extra.txt"), "x");
+			File.WriteAllText(D("old/x.txt"), "y");
+			Run(0, "-d", src, dst);
+			Assert.False(File.Exists(D("extra.txt")));
+			Assert.False(Directory.Exists(D("old")));
+			Assert.True(File.Exists(D("a.txt")));
+		}
+
+		[Fact]
+		public void HardLinkSharesTheSourceFile()
+		{
+			Directory.CreateDirectory(dst);
+			File.WriteAllText(D("a.txt"), "old");
+			Run(0, "-l", src, dst);
+			File.AppendAllText(D("a.txt"), "+");
+			Assert.Equal("alpha+", File.ReadAllText(S("a.txt")));
+
+			// Linking again onto the link (-f) must not empty the source.
+			Run(0, "-lf", src, dst);
+			Assert.Equal("alpha+", File.ReadAllText(S("a.txt")));
+		}
+
+		[Fact]
+		public void DryRunChangesNothingAndVerboseTellsWhatItWouldDo()
+		{
+			Directory.CreateDirectory(dst);
+			File.WriteAllText(D("extra.txt"), "x");
+			Assert.Equal("", Run(0, "-n", "-d", "-c", "-l", src, dst));
+			string log = Run(0, "-nv", "-d", src, dst);
+			Assert.Equal(new[] { "extra.txt" }, Directory.GetFileSystemEntries(dst).Select(System.IO.Path.GetFileName));
+			Assert.True(ArchiveBit.IsSet(S("a.txt")));
+			Assert.Contains("Copying " + S("a.txt") + " to " + D("a.txt"), log);
+			Assert.Contains("Creating directory " + D("sub"), log);
+			Assert.Contains("Deleting " + D("extra.txt"), log);
+		}
+
+		[Fact]
+		public void ShadowCopyIsMadeAndReleased()
+		{
+			string log = Run(0, "--use-vss", "--verbose", src, dst);
+			Assert.Equal("beta", File.ReadAllText(D("sub/b.txt")));
+			Assert.Contains("Creating shadow copy of", log);
+			Assert.Contains("Deleting shadow copy of", log);
+			Assert.Empty(Directory.GetDirectories(System.IO.Path.Combine(root, "stubs", "vss", "snapshots")));
+		}
+
+		[Fact]
+		public void SelectionFileKeepsOnlySelectedFiles()
+		{
+			string bks = System.IO.Path.Combine(root, "sel.bks");
+			File.WriteAllText(bks, S("sub") + System.IO.Path.DirectorySeparatorChar + "\n", Encoding.Unicode);
+			Run(0, "-b", bks, src, dst);
+			Assert.True(File.Exists(D("sub/b.txt")));
+			Assert.False(File.Exists(D("a.txt")));
+
+			File.WriteAllText(bks, S("a.txt") + "\n\n" + S("sub/b.txt") + " /Exclude\n", Encoding.Unicode);
+			Run(0, "--backup-selections-file=" + bks, src, dst + "2");
+			Assert.True(File.Exists(D("../dst2/a.txt")));
+			Assert.False(Directory.Exists(D("../dst2/sub")));
+
+			Assert.StartsWith("Error reading", Run(0, "-b", bks + ".missing", src, dst + "3"));
+			Assert.False(Directory.Exists(dst + "3"));
+		}
+
+		[Fact]
+		public void ErrorsAreReportedAndTheRunGoesOn()
+		{
+			Assert.StartsWith("Error reading " + S("none"), Run(0, S("none"), dst));
+
+			Directory.CreateDirectory(dst);
+			File.WriteAllText(D("sub"), "a file where the source has a folder");
+			Assert.StartsWith("Error replicating " + S("sub"), Run(0, src, dst));
+			Assert.Equal("alpha", File.ReadAllText(D("a.txt")));
+		}
+
+		[Fact]
+		public void ListsWritersAndShadowStorage()
+		{
+			string vss = System.IO.Path.Combine(root, "stubs", "vss");
+			Directory.CreateDirectory(vss);
+			Assert.Equal(Environment.NewLine, Run(0, "--list-writers"));
+			File.WriteAllText(System.IO.Path.Combine(vss, "writers.txt"), "System Writer\t{e8}\t{2a}\tStable\n");
+			File.WriteAllText(System.IO.Path.Combine(vss, "diffareas.txt"), "C:\\\tD:\\\t1048576\t5000000\t-1\nE:\\\tE:\\\t1\t1\t1\n");
+
+			string writers = Run(0, "--list-shadow-storage", "--list-writers", "ignored");
+			Assert.Equal("Writer name: System Writer\nWriter id: {e8}\nInstance id: {2a}\nState: Stable\n\n", writers.Replace("\r", ""));
+			string storage = Run(0, "--list-shadow-storage");
+			Assert.Equal("Diff area properties:\nVolume name: C:\\\nDiff area volume name: D:\\\nUsed diff space: 1.00 MB\n"
+				+ "Allocated diff space: 4.77 MB\nMaxiumum diff space: 16.00 EB\n\n", storage.Replace("\r", ""));
+		}
+
+		[Fact]
+		public void HelpAndCommandLineErrors()
+		{
+			string usage = Run(0, "-h");
+			Assert.StartsWith("Usage: VSSCopy [options] source destination", usage);
+			Assert.Equal(usage, Run(0, "--help"));
+			Assert.Equal(usage, Run(0, "-v", "-h", "-x"));
+			Assert.Equal(usage, Run(1));
+			Assert.Equal(usage, Run(1, "src"));
+			Assert.Equal(usage, Run(1, "a", "b", "c"));
+			Assert.Equal("Invalid option: -x" + Environment.NewLine + usage, Run(1, "-vx", "src", "dst"));
+			Assert.Equal("Invalid option: --bogus" + Environment.NewLine + usage, Run(1, "--list-writers", "--bogus"));
+			Assert.Equal("Option -b requires an argument." + Environment.NewLine + usage, Run(1, "src", "dst", "-b"));
+			Assert.Equal("Option --backup-selections-file requires an argument." + Environment.NewLine + usage, Run(1, "--backup-selections-file"));
+		}
+	}
+
+	public class GetOptTests
+	{
+		private static readonly string[] longopts = { "--verbose", "--file=" };
+
+		private static string Parse(params string[] args)
+		{
+			GetOpt getopt = new GetOpt(args, "vnb:", longopts);
+			string opts = string.Join(" ", getopt.Select(o => o.Flag + (o.Arg == null ? "" : "=" + o.Arg)));
+			return opts + " | " + string.Join(" ", getopt.GetRemainder());
+		}
+
+		[Fact]
+		public void ShortLongAndPositionalForms()
+		{
+			Assert.Equal("-v -n -b=x | ", Parse("-vnbx"));
+			Assert.Equal("-v -b=x | ", Parse("-vb", "x"));
+			Assert.Equal("-b=-v | ", Parse("-b", "-v"));
+			Assert.Equal("--file=x --file=y --verbose | ", Parse("--file=x", "--file", "y", "--verbose"));
+			Assert.Equal("-v -n | a b - -v", Parse("a", "-v", "b", "-", "-n", "--", "-v"));
+		}
+
+		[Fact]
+		public void RemainderIsReadOnceAndWithoutEnumerating()
+		{
+			GetOpt getopt = new GetOpt(new[] { "a", "-v", "b" }, "v", longopts);
+			Assert.Equal(new List<string> { "a", "b" }, getopt.GetRemainder());
+			Assert.Single(getopt);
+			Assert.Equal(new List<string> { "a", "b" }, getopt.GetRemainder());
+		}
+
+		[Fact]
+		public void ParsingIsLazy()
+		{
+			IEnumerator<Opt> e = new GetOpt(new[] { "-v", "-x" }, "v", longopts).GetEnumerator();
+			Assert.True(e.MoveNext());
+			Assert.Equal("-v", e.Current.Flag);
+			Assert.Throws<InvalidOptionException>(() => e.MoveNext());
+		}
+
+		[Fact]
+		public void BadOptionsNameTheirFlag()
+		{
+			Assert.Equal("-b", Assert.Throws<MissingArgumentException>(() => Parse("-vb")).Flag);
+			Assert.Equal("--file", Assert.Throws<MissingArgumentException>(() => Parse("--file")).Flag);
+			Assert.Equal("--verbose=1", Assert.Throws<InvalidOptionException>(() => Parse("--verbose=1")).Flag);
+			Assert.Equal("--verb", Assert.Throws<InvalidOptionException>(() => Parse("--verb")).Flag);
+			Assert.Equal("-:", Assert.Throws<InvalidOptionException>(() => Parse("-:")).Flag);
+		}
+
+		[Fact]
+		public void FormatSizeSteps()
+		{
+			Assert.Equal("0.00 B", DiskUsage.FormatSize(0));
+			Assert.Equal("1023.00 B", DiskUsage.FormatSize(1023));
+			Assert.Equal("1.00 KB", DiskUsage.FormatSize(1024));
+			Assert.Equal("16.00 EB", DiskUsage.FormatSize(ulong.MaxValue));
+		}
+	}
+}
