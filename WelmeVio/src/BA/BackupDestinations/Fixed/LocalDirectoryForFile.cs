@@ -1,0 +1,10 @@
+using System;
+
+namespace WelmeVio.BA.BackupDestinations.Fixed
+{
+	/// <summary>A backup file in a directory of this machine.</summary>
+	[Serializable]
+	public class LocalDirectoryForFile : BackupDestination
+	{
+	}
+}

@@ -1,0 +1,266 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Windows.Forms;
+using WelmeVio.BA.BackupDestinations.Fixed;
+using WelmeVio.BA.BackupJobs;
+using WelmeVio.BA.BackupSchemes.Fixed;
+using WelmeVio.BA.Daemons;
+using WelmeVio.BA.Daemons.Core;
+using WelmeVio.Commands.Remoting;
+using WelmeVio.Daemons;
+using WelmeVio.Daemons.Settings;
+using WelmeVio.Daemons.StandardLogging;
+using WelmeVio.Globalization;
+using WelmeVio.Logging;
+using WelmeVio.Settings;
+using Xunit;
+using Launcher = BackupAssistManualLauncher.Program;
+
+namespace Tests
+{
+	/// <summary>The service stand-in's daemons, published over IPC in this process, on a port of their own.</summary>
+	public class ServiceFixture
+	{
+		public ServiceFixture()
+		{
+			Environment.SetEnvironmentVariable("WELMEVIO_IPC_PORT", "tests-" + Guid.NewGuid().ToString("N"));
+			WelmeVio.Stubs.Service.Program.Host();
+		}
+	}
+
+	[Serializable]
+	public class SampleSettings : SettingsBase
+	{
+		[Setting]
+		public string Kept = "default";
+		public string NotKept = "default";
+
+		public SampleSettings()
+		{
+		}
+
+		protected SampleSettings(SerializationInfo info, StreamingContext context) : base(info, context)
+		{
+		}
+
+		public void Save()
+		{
+			SaveSettings();
+		}
+
+		public void Load()
+		{
+			LoadSettings();
+		}
+	}
+
+	public static class SampleTexts
+	{
+		[LocalizedSetting]
+		public static string Greeting = "Hello";
+		[LocalizedSetting]
+		public static string Farewell = "Goodbye";
+	}
+
+	[Collection("Console")]
+	public class ManualLauncherTests : IClassFixture<ServiceFixture>, IDisposable
+	{
+		private string data = Path.Combine(Path.GetTempPath(), "runtime-" + Guid.NewGuid().ToString("N"));
+
+		public ManualLauncherTests()
+		{
+			Environment.SetEnvironmentVariable("WELMEVIO_DATA", data);
+			WelmeVioDaemonRemotingConfiguration.SetupRemotingAsClientWithChannels();
+			BADaemonRemotingConfiguration.SetupRemotingAsClientWithChannels();
+		}
+
+		public void Dispose()
+		{
+			SettingsBase.UseServer = false;
+			StandardLoggingDaemonProxy.UseServer = false;
+			if (Directory.Exists(data))
+				Directory.Delete(data, true);
+		}
+
+		private static BackupJob NewJob(string name)
+		{
+			BackupJob job = new BackupJob();
+			job.Name = name;
+			job.Destination = new LocalDirectoryForFile();
+			job.Destination.BackupScheme = new FixedMostRecentFull();
+			return job;
+		}
+
+		private static JobsProxy JobsOverIpc()
+		{
+			FlexibleBADaemonProxy.SetInstance(new BADaemonCommandInvoker(new IpcConnectionSpecification()), false);
+			return FlexibleBADaemonProxy.Instance.Jobs;
+		}
+
+		[Fact]
+		public void LauncherQueuesNormalAndUnscheduledRuns()
+		{
+			JobsProxy jobs = JobsOverIpc();
+			Assert.Equal("1", jobs.AddJob(NewJob("Nightly")));
+			Assert.Equal("2", jobs.AddJob(NewJob("Weekly")));
+
+			new Launcher(new[] { "Weekly" }).Main();
+			new Launcher(new[] { "Weekly", "/u" }).Main();
+			new Launcher(new[] { "Nightly", "Unscheduled" }).Main();
+
+			BackupJobExecution first = new BackupJobExecution("2.1");
+			Assert.Equal(BackupExecutionStatus.Pending, first.CurrentStatus);
+			Assert.Equal("2", first.JobKey);
+			Assert.True(first.IsNormalOperation);
+			Assert.True((DateTime.Now - first.RunTime).TotalMinutes < 1);
+			Assert.False(new BackupJobExecution("2.2").IsNormalOperation);
+			Assert.False(new BackupJobExecution("1.1").IsNormalOperation);
+			Assert.Equal(BackupExecutionStatus.New, new BackupJobExecution("1.2").CurrentStatus);
+		}
+
+		[Fact]
+		public void LauncherWithoutArgumentThrows()
+		{
+			MethodInfo main = typeof(Launcher).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+			TargetInvocationException thrown = Assert.Throws<TargetInvocationException>(() => main.Invoke(null, new object[] { new string[0] }));
+			Assert.IsType<ArgumentException>(thrown.InnerException);
+		}
+
+		[Fact]
+		public void JobStoreRulesInProcess()
+		{
+			BACommandDaemon daemon = BACommandDaemon.CreateInstance(BACommandDaemon.RunMode.SingleThreaded);
+			FlexibleBADaemonProxy.SetInstance(new SpecificDaemonCommandInvoker(daemon), false);
+			JobsProxy jobs = FlexibleBADaemonProxy.Instance.Jobs;
+			jobs.AddJob(NewJob("Same"));
+			jobs.AddJob(NewJob("Same"));
+
+			BackupJob fetched = jobs.FetchJob("Same");
+			Assert.Equal("1", fetched.Key);
+			fetched.Name = "Changed";
+			Assert.Equal("Same", jobs.ListJobs()[0].Name);
+			Assert.Throws<ArgumentException>(() => jobs.FetchJob("Unknown"));
+
+			jobs.RemoveJob(fetched);
+			Assert.Equal("2", jobs.FetchJob("Same").Key);
+			Assert.Equal("3", jobs.AddJob(NewJob("Third")));
+
+			daemon.Kill();
+			Assert.Throws<InvalidOperationException>(() => jobs.ListJobs());
+		}
+
+		[Fact]
+		public void UnknownJobOverIpcIsRefused()
+		{
+			Assert.Throws<ArgumentException>(() => JobsOverIpc().FetchJob("Unknown"));
+		}
+
+		[Fact]
+		public void SettingsRoundTripLocallyAndThroughTheServer()
+		{
+			SampleSettings settings = new SampleSettings();
+			settings.Kept = "local";
+			settings.NotKept = "changed";
+			settings.Save();
+			SampleSettings loaded = new SampleSettings();
+			loaded.Load();
+			Assert.Equal("local", loaded.Kept);
+			Assert.Equal("default", loaded.NotKept);
+
+			SettingsDaemonProxy.SetInstance(new BADaemonCommandInvoker(new IpcConnectionSpecification()), true);
+			SettingsBase.UseServer = true;
+			loaded.Load();
+			Assert.Equal("local", loaded.Kept);
+			settings.Kept = "server";
+			settings.Save();
+			SettingsBase.UseServer = false;
+			loaded.Load();
+			Assert.Equal("server", loaded.Kept);
+		}
+
+		[Fact]
+		public void LocalizedTextsKeepDefaultsWithoutTranslation()
+		{
+			LocalizedSettings.Load(typeof(SampleTexts));
+			Assert.Equal("Hello", SampleTexts.Greeting);
+
+			string folder = Path.Combine(data, "Localization", System.Globalization.CultureInfo.CurrentUICulture.Name);
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, typeof(SampleTexts).FullName + ".txt"), "Greeting=Hi\\nthere\n");
+			LocalizedSettings.Load(typeof(SampleTexts));
+			Assert.Equal("Hi\nthere", SampleTexts.Greeting);
+			Assert.Equal("Goodbye", SampleTexts.Farewell);
+			SampleTexts.Greeting = "Hello";
+		}
+
+		[Fact]
+		public void EventLogGoesThroughTheLoggingDaemonOrTheLocalFile()
+		{
+			string log = Path.Combine(data, "log.txt");
+			StandardLoggingDaemonProxy.SetInstance(new StandardLoggingDaemonCommandInvoker(new IpcConnectionSpecification()));
+			StandardLoggingDaemonProxy.UseServer = true;
+			EventLog.LogError(ErrorLevel.Critical, "Tests", "T001", "through the daemon");
+
+			StandardLoggingCommandDaemon stopped = StandardLoggingCommandDaemon.CreateInstance();
+			stopped.Kill();
+			StandardLoggingDaemonProxy.SetInstance(new SpecificDaemonCommandInvoker(stopped));
+			EventLog.AlternateLog("Tests", "daemon gone");
+
+			string[] lines = File.ReadAllLines(log);
+			Assert.EndsWith("\tCritical\tTests\tT001\tthrough the daemon", lines[0]);
+			Assert.EndsWith("\tInformation\tTests\t\tdaemon gone", lines[1]);
+		}
+	}
+
+	[Collection("Console")]
+	public class ExceptionCatchingProgramTests
+	{
+		private class Steps : WelmeVio.ExceptionCatchingProgram
+		{
+			public List<string> Done = new List<string>();
+			public bool Fail;
+			public bool WithForm;
+
+			protected override void PostInitialize()
+			{
+				Done.Add("init");
+				if (Fail)
+					throw new InvalidOperationException("init failed");
+			}
+
+			protected override Form CreateMainForm()
+			{
+				Done.Add("form");
+				if (!WithForm)
+					return null;
+				Form form = new Form();
+				form.Load += delegate { Done.Add("load"); form.Close(); };
+				return form;
+			}
+
+			protected override void PostFinalize()
+			{
+				Done.Add("final");
+			}
+		}
+
+		[Fact]
+		public void StepsRunInOrderAndFailuresReachTheCaller()
+		{
+			Steps noForm = new Steps();
+			noForm.Main();
+			Assert.Equal(new[] { "init", "form", "final" }, noForm.Done);
+
+			Steps closing = new Steps { WithForm = true };
+			closing.Main();
+			Assert.Equal(new[] { "init", "form", "load", "final" }, closing.Done);
+
+			Steps failing = new Steps { Fail = true };
+			Assert.Throws<InvalidOperationException>(() => failing.Main());
+			Assert.Equal(new[] { "init", "final" }, failing.Done);
+		}
+	}
+}
