@@ -21,6 +21,12 @@ using Launcher = BackupAssistManualLauncher.Program;
 
 namespace Tests
 {
+	/// <summary>The tests that share the console, the environment and the daemons run one at a time.</summary>
+	[CollectionDefinition("Console")]
+	public class ConsoleCollection : ICollectionFixture<ServiceFixture>
+	{
+	}
+
 	/// <summary>The service stand-in's daemons, published over IPC in this process, on a port of their own.</summary>
 	public class ServiceFixture
 	{
@@ -66,7 +72,7 @@ namespace Tests
 	}
 
 	[Collection("Console")]
-	public class ManualLauncherTests : IClassFixture<ServiceFixture>, IDisposable
+	public class ManualLauncherTests : IDisposable
 	{
 		private string data = Path.Combine(Path.GetTempPath(), "runtime-" + Guid.NewGuid().ToString("N"));
 

@@ -1,5 +1,6 @@
 using System;
 using WelmeVio.BA.BackupDestinations;
+using WelmeVio.BA.BackupEngines;
 
 namespace WelmeVio.BA.BackupJobs
 {
@@ -12,6 +13,7 @@ namespace WelmeVio.BA.BackupJobs
 		private string key;
 		private string name;
 		private BackupDestination destination;
+		private BackupEngine backupEngine;
 
 		#endregion
 
@@ -33,6 +35,18 @@ namespace WelmeVio.BA.BackupJobs
 		{
 			get { return destination; }
 			set { destination = value; }
+		}
+
+		public BackupEngine BackupEngine
+		{
+			get { return backupEngine; }
+			set { backupEngine = value; }
+		}
+
+		/// <summary>The engine's selections.</summary>
+		public object Selections
+		{
+			get { return backupEngine.Selections; }
 		}
 
 		#endregion

@@ -64,6 +64,11 @@ namespace WelmeVio.BA.BackupJobs
 			get { return status; }
 		}
 
+		public string Key
+		{
+			get { return executionKey; }
+		}
+
 		public string JobKey
 		{
 			get { return jobKey; }
@@ -101,6 +106,13 @@ namespace WelmeVio.BA.BackupJobs
 		public new void LoadSettings()
 		{
 			base.LoadSettings();
+		}
+
+		/// <summary>Records the state the run has reached.</summary>
+		internal void Record(BackupExecutionStatus status)
+		{
+			this.status = status;
+			SaveSettings();
 		}
 
 		#endregion

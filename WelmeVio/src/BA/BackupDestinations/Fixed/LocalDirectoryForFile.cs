@@ -6,5 +6,12 @@ namespace WelmeVio.BA.BackupDestinations.Fixed
 	[Serializable]
 	public class LocalDirectoryForFile : BackupDestination
 	{
+		private string destinationPath;
+
+		public string DestinationPath
+		{
+			get { return destinationPath; }
+			set { destinationPath = value; }
+		}
 	}
 }

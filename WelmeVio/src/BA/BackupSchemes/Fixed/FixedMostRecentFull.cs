@@ -6,5 +6,12 @@ namespace WelmeVio.BA.BackupSchemes.Fixed
 	[Serializable]
 	public class FixedMostRecentFull : BackupScheme
 	{
+		private string backupFilename;
+
+		public string BackupFilename
+		{
+			get { return backupFilename; }
+			set { backupFilename = value; }
+		}
 	}
 }

@@ -34,12 +34,18 @@ namespace WelmeVio.BA.Daemons.Core
 			return job.Key;
 		}
 
-		/// <summary>The job of that name; of several, the one added first.</summary>
+		/// <summary>The job of that name (of several, the one added first), else the job of that key.</summary>
 		internal BackupJob FetchJob(string jobName)
 		{
-			foreach (BackupJob job in ListJobs())
+			BackupJob[] jobs = ListJobs();
+			foreach (BackupJob job in jobs)
 			{
 				if (job.Name == jobName)
+					return job;
+			}
+			foreach (BackupJob job in jobs)
+			{
+				if (job.Key == jobName)
 					return job;
 			}
 			throw new ArgumentException("There is no job named '" + jobName + "'.");
