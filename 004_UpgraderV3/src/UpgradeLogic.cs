@@ -528,6 +528,7 @@ namespace UpgraderV3
 				list.Add(printer);
 				this.printersList.Add(printer.Key);
 			}
+			list.SaveMe();
 
 			activity.End(ActivityStatus.Complete);
 		}
@@ -914,27 +915,22 @@ namespace UpgraderV3
 		}
 
 		/// <summary>
-		/// Returns the mapped path matching the selection's drive letter. If none matches, it
+		/// Returns the known network path whose share holds the UNC selection. If none does, it
 		/// registers the share root as a new global network path.
 		/// </summary>
 		private BA.GlobalSelections.NetworkPath GetNetworkPath(string selection)
 		{
-			BA.GlobalSelections.NetworkPath path = GetKnownNetworkPath(selection);
-			if (path == null)
-			{
-				path = new WelmeVio.BA.GlobalSelections.NetworkPath(WelmeVio.IO.PathHandler.GetRootUNCShare(selection), new WelmeVio.UserId.LogonUPD(true));
-				BA.GlobalSelections.GlobalSelections.Instance.AddNetworkPath(path);
-				return path;
-			}
-
 			foreach (BA.GlobalSelections.NetworkPath tempPath in BA.GlobalSelections.GlobalSelections.GlobalNetworkPathList)
 			{
-				if (tempPath.DriveLetter.Length > 0 && selection.StartsWith(tempPath.DriveLetter))
+				if (selection.StartsWith(tempPath.UNCPath + "\\"))
 				{
 					return tempPath;
 				}
 			}
-			return null;
+
+			BA.GlobalSelections.NetworkPath path = new WelmeVio.BA.GlobalSelections.NetworkPath(WelmeVio.IO.PathHandler.GetRootUNCShare(selection), new WelmeVio.UserId.LogonUPD(true));
+			BA.GlobalSelections.GlobalSelections.Instance.AddNetworkPath(path);
+			return path;
 		}
 
 		/// <summary>
@@ -1523,6 +1519,7 @@ namespace UpgraderV3
 								break;
 							case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 								localdestination.CopyToCache.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
+								localdestination.CopyToCache.NumberOfBackupsToKeep = 1;
 								break;
 							case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterSpaceAvailable:
 								localdestination.CopyToCache.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;

@@ -14,7 +14,7 @@ using System.Runtime.Serialization.Formatters;
 using System.Threading;
 using WelmeVio.BA.Daemons.Core;
 using WelmeVio.Commands.Remoting;
-using WelmeVio.Daemons.Settings;
+using WelmeVio.Daemons.Settings.Configuration;
 using WelmeVio.Daemons.StandardLogging;
 
 namespace WelmeVio.Stubs.Service

@@ -1,6 +1,7 @@
 using System;
 using WelmeVio.BA.BackupDestinations;
 using WelmeVio.BA.BackupEngines;
+using WelmeVio.BA.Notifications;
 
 namespace WelmeVio.BA.BackupJobs
 {
@@ -12,6 +13,10 @@ namespace WelmeVio.BA.BackupJobs
 
 		private string key;
 		private string name;
+		private string description = "";
+		private bool suspended;
+		private OpenFileSettings openFileOptions = new OpenFileSettings();
+		private NotificationCollection notifications = new NotificationCollection();
 		private BackupDestination destination;
 		private BackupEngine backupEngine;
 
@@ -29,6 +34,29 @@ namespace WelmeVio.BA.BackupJobs
 		{
 			get { return name; }
 			set { name = value; }
+		}
+
+		public string Description
+		{
+			get { return description; }
+			set { description = value; }
+		}
+
+		public bool Suspended
+		{
+			get { return suspended; }
+			set { suspended = value; }
+		}
+
+		public OpenFileSettings OpenFileOptions
+		{
+			get { return openFileOptions; }
+			set { openFileOptions = value; }
+		}
+
+		public NotificationCollection Notifications
+		{
+			get { return notifications; }
 		}
 
 		public BackupDestination Destination
@@ -50,5 +78,42 @@ namespace WelmeVio.BA.BackupJobs
 		}
 
 		#endregion
+	}
+}
+
+namespace WelmeVio.BA.BackupJobs
+{
+	public enum OpenFileManagerType
+	{
+		Default,
+		LocalDirectory,
+		PermanentVSS
+	}
+
+	/// <summary>How files that are open during the backup are handled.</summary>
+	[Serializable]
+	public class OpenFileSettings
+	{
+		private OpenFileManagerType ofm = OpenFileManagerType.Default;
+		private bool fileCopy;
+		private string openFileWorkingDirectory = "";
+
+		public OpenFileManagerType OFM
+		{
+			get { return ofm; }
+			set { ofm = value; }
+		}
+
+		public bool FileCopy
+		{
+			get { return fileCopy; }
+			set { fileCopy = value; }
+		}
+
+		public string OpenFileWorkingDirectory
+		{
+			get { return openFileWorkingDirectory; }
+			set { openFileWorkingDirectory = value; }
+		}
 	}
 }

@@ -1,8 +1,9 @@
 using System;
 using WelmeVio.Commands;
+using WelmeVio.Daemons.Settings.Configuration;
 using WelmeVio.Settings;
 
-namespace WelmeVio.Daemons.Settings
+namespace WelmeVio.Daemons.Settings.Configuration
 {
 	/// <summary>Keeps settings, as serialized bytes under their keys, in the data folder.</summary>
 	public class SettingsCommandDaemon : CommandDaemon
@@ -12,7 +13,10 @@ namespace WelmeVio.Daemons.Settings
 			return new SettingsCommandDaemon();
 		}
 	}
+}
 
+namespace WelmeVio.Daemons.Settings
+{
 	public static class SettingsDaemonProxy
 	{
 		#region Commands

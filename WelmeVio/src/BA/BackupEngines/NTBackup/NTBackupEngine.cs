@@ -3,17 +3,92 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using WelmeVio.BA.BackupDestinations;
 using WelmeVio.BA.BackupDestinations.Fixed;
+using WelmeVio.BA.BackupDestinations.Portable;
+using WelmeVio.BA.BackupEngines.Exmerge;
+using WelmeVio.BA.BackupEngines.MSSQL;
 using WelmeVio.BA.BackupJobs;
 using WelmeVio.BA.BackupSchemes.Fixed;
 using WelmeVio.BA.BackupSelections;
 
 namespace WelmeVio.BA.BackupEngines.NTBackup
 {
+	public enum CompressionFileFormatEnum
+	{
+		ZIP
+	}
+
+	public enum CompressionLevelEnum
+	{
+		FastCompression,
+		NormalCompression,
+		BestCompression
+	}
+
+	/// <summary>Whether and how the backup file is compressed and encrypted.</summary>
+	[Serializable]
+	public class CompressionOptions
+	{
+		private bool useCompression;
+		private CompressionFileFormatEnum fileFormat = CompressionFileFormatEnum.ZIP;
+		private bool encrypt;
+		private string password = "";
+		private CompressionLevelEnum compressionLevel = CompressionLevelEnum.NormalCompression;
+
+		public bool UseCompression
+		{
+			get { return useCompression; }
+			set { useCompression = value; }
+		}
+
+		public CompressionFileFormatEnum FileFormat
+		{
+			get { return fileFormat; }
+			set { fileFormat = value; }
+		}
+
+		public bool Encrypt
+		{
+			get { return encrypt; }
+			set { encrypt = value; }
+		}
+
+		public string Password
+		{
+			get { return password; }
+			set { password = value; }
+		}
+
+		public CompressionLevelEnum CompressionLevel
+		{
+			get { return compressionLevel; }
+			set { compressionLevel = value; }
+		}
+	}
+
 	[Serializable]
 	public class NTBackupSelectionsCollection
 	{
+		private SelectionCollection<ExchangeServerSelection> exchangeSelections = new SelectionCollection<ExchangeServerSelection>();
+		private SelectionCollection<FileExclusionSelection> fileExclusionSelections = new SelectionCollection<FileExclusionSelection>();
+		private SystemSelections systemSelections = new SystemSelections();
 		private SelectionCollection<FileSelection> fileSelections = new SelectionCollection<FileSelection>();
+
+		public SelectionCollection<ExchangeServerSelection> ExchangeSelections
+		{
+			get { return exchangeSelections; }
+		}
+
+		public SelectionCollection<FileExclusionSelection> FileExclusionSelections
+		{
+			get { return fileExclusionSelections; }
+		}
+
+		public SystemSelections SystemSelections
+		{
+			get { return systemSelections; }
+		}
 
 		public SelectionCollection<FileSelection> FileSelections
 		{
@@ -30,10 +105,48 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 	public class NTBackupEngine : BackupEngine
 	{
 		private NTBackupSelectionsCollection selections = new NTBackupSelectionsCollection();
+		private int timeoutPeriod;
+		private string additionalCommandlineParameters = "";
+		private bool verify;
+		private List<IEmbeddedEngine> embeddedEngines = new List<IEmbeddedEngine>(new IEmbeddedEngine[] { new EmbeddedExmergeEngine(), new EmbeddedMSSQLEngine() });
+		private CompressionOptions compressionOptions = new CompressionOptions();
 
 		public override object Selections
 		{
 			get { return selections; }
+		}
+
+		public int TimeoutPeriod
+		{
+			get { return timeoutPeriod; }
+			set { timeoutPeriod = value; }
+		}
+
+		public string AdditionalCommandlineParameters
+		{
+			get { return additionalCommandlineParameters; }
+			set { additionalCommandlineParameters = value; }
+		}
+
+		public bool Verify
+		{
+			get { return verify; }
+			set { verify = value; }
+		}
+
+		public List<IEmbeddedEngine> EmbeddedEngines
+		{
+			get { return embeddedEngines; }
+		}
+
+		public CompressionOptions CompressionOptions
+		{
+			get { return compressionOptions; }
+		}
+
+		public override BackupDestination[] GetDestinations()
+		{
+			return new BackupDestination[] { new OpticalDriveForFile(), new NASForFile(), new LocalDirectoryForFile(), new SingleTapeDrive() };
 		}
 
 		public override void Run(BackupJob job, string executionKey)
@@ -43,6 +156,8 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 				throw new ApplicationException("NTBackup Engine does not support " + job.Destination.GetType().Name + "!");
 			FixedMostRecentFull scheme = local.BackupScheme as FixedMostRecentFull;
 			string fileName = scheme != null && !string.IsNullOrEmpty(scheme.BackupFilename) ? scheme.BackupFilename : job.Name + ".bkf";
+			DateTime now = DateTime.Now;
+			fileName = fileName.Replace("%YEAR%", now.ToString("yyyy")).Replace("%MONTH%", now.ToString("MM")).Replace("%DAY%", now.ToString("dd"));
 			string backupFile = Path.Combine(local.DestinationPath, fileName);
 
 			List<string> lines = new List<string>();
