@@ -194,9 +194,12 @@ Jobs.6.Options.File.FileNamingMethod=WeeklyScheme
 				jobs[job.Name] = job;
 		}
 
+		/// <summary>A new instance with what is kept.</summary>
 		private static T Stored<T>()
 		{
-			return (T)SettingsStore.Deserialize(SettingsStore.Read(typeof(T).FullName));
+			T stored = (T)Activator.CreateInstance(typeof(T), true);
+			typeof(SettingsBase).GetMethod("LoadSettings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(stored, null);
+			return stored;
 		}
 
 		private static NTBackupSelectionsCollection Selections(BackupJob job)

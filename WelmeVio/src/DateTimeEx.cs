@@ -8,5 +8,11 @@ namespace WelmeVio
 		{
 			get { return DateTime.Now; }
 		}
+
+		/// <summary>Now less <c>time</c>; any DateTime, MinValue too, gives a TimeSpan.</summary>
+		public static TimeSpan SafeSubtractFromNow(DateTime time)
+		{
+			return Now - time;
+		}
 	}
 }

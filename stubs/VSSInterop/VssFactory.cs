@@ -49,6 +49,11 @@ namespace WelmeVio.VSSInterop
 			}
 		}
 
+		public static IVssQuery CreateForQuery()
+		{
+			return new VssQuery();
+		}
+
 		/// <summary>Takes a snapshot of the volume that holds <c>path</c>; disposing it releases it.</summary>
 		public static VssSnapshot CreateSnapshot(string path)
 		{

@@ -12,12 +12,19 @@ namespace WelmeVio.Settings
 	{
 	}
 
+	/// <summary>Marks a field that is not persisted.</summary>
+	[AttributeUsage(AttributeTargets.Field)]
+	public class NonSettingAttribute : Attribute
+	{
+	}
+
 	public enum ClassSectionType
 	{
 		Section,
 		Object,
 		TypeAndFields,
-		User
+		User,
+		UserSettings
 	}
 
 	/// <summary>Says how a class's settings are kept.</summary>
@@ -100,9 +107,10 @@ namespace WelmeVio.Settings
 		{
 		}
 
+		/// <summary>Keeps the [Setting] fields (not the object itself, which is not remade on load).</summary>
 		protected virtual void SaveSettings()
 		{
-			Write(SettingsKey, SettingsStore.Serialize(this));
+			Write(SettingsKey, SettingsBytes);
 		}
 
 		/// <summary>Reloads the [Setting] fields from what is kept; with nothing kept they stay as they are.</summary>
@@ -111,9 +119,25 @@ namespace WelmeVio.Settings
 			byte[] data = Read(SettingsKey);
 			if (data == null)
 				return;
-			object stored = SettingsStore.Deserialize(data);
+			Dictionary<string, object> values = (Dictionary<string, object>)SettingsStore.Deserialize(data);
 			foreach (FieldInfo field in SettingFields(GetType()))
-				field.SetValue(this, field.GetValue(stored));
+			{
+				object value;
+				if (values.TryGetValue(FieldKey(field), out value))
+					field.SetValue(this, value);
+			}
+		}
+
+		/// <summary>The [Setting] fields as they are kept.</summary>
+		internal byte[] SettingsBytes
+		{
+			get
+			{
+				Dictionary<string, object> values = new Dictionary<string, object>();
+				foreach (FieldInfo field in SettingFields(GetType()))
+					values[FieldKey(field)] = field.GetValue(this);
+				return SettingsStore.Serialize(values);
+			}
 		}
 
 		#endregion

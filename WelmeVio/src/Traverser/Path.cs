@@ -30,6 +30,23 @@ namespace WelmeVio.Traverser
 			get { return logicalPath; }
 		}
 
+		/// <summary>The path below its volume root: "C:\dir\x", "\\srv\share\dir\x" and "/dir/x" give "dir\x" (or "dir/x").</summary>
+		public Path PathWithoutVolumeRoot
+		{
+			get
+			{
+				string path = logicalPath;
+				if (path.Length >= 2 && path[1] == ':')
+					path = path.Substring(2);
+				else if (path.StartsWith("\\\\"))
+				{
+					int share = path.IndexOf('\\', path.IndexOf('\\', 2) + 1);
+					path = share < 0 ? "" : path.Substring(share);
+				}
+				return new Path(path.TrimStart('\\', '/'));
+			}
+		}
+
 		#endregion
 
 		#region Instance Methods

@@ -185,7 +185,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable {
 			// leaves the previous volume list as it was.
 			mountableVolumes = new MountablePartitionNesic[numFormattedPartitions];
 			int mountableVolumeCounter = 0;
-			PARTITION_INFORMATION[] partitions = nesicPartitionList.GetAllFormattedPartitions();
+			PARTITION_INFORMATION[] partitions = new System.Collections.Generic.List<PARTITION_INFORMATION>(nesicPartitionList.GetAllFormattedPartitions()).ToArray();
 			foreach (PARTITION_INFORMATION partition in partitions) {
 				mountableVolumes[mountableVolumeCounter] = new MountablePartitionNesic(MountedVhd, partition);
 				mountableVolumeCounter++;

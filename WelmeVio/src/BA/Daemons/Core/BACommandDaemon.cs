@@ -78,7 +78,7 @@ namespace WelmeVio.BA.Daemons.Core
 
 			string executionKey = job.Key + "." + NextNumber(BackupJobExecution.KeyPrefix + job.Key + ".");
 			BackupJobExecution execution = new BackupJobExecution(executionKey, job.Key, runNowTime, job.Destination.BackupScheme.RunNowIsNormalOperation);
-			SettingsStore.Write(execution.StoreKey, SettingsStore.Serialize(execution));
+			SettingsStore.Write(execution.StoreKey, execution.SettingsBytes);
 			return "BAExecutor " + executionKey;
 		}
 

@@ -1,0 +1,16 @@
+using System;
+
+namespace MountToolLib.Providers.Mountable.VHDMountable
+{
+	[Serializable]
+	public class VHDMountingException : ApplicationException
+	{
+		public VHDMountingException(string message) : base(message)
+		{
+		}
+
+		public VHDMountingException(string message, Exception innerException) : base(message, innerException)
+		{
+		}
+	}
+}
