@@ -391,7 +391,7 @@ namespace MountToolLib.Mountables
                 {
                     return;
                 }
-                this.partitionToExpose = this.guestMountable.MountableVolumes[selectedVolumeIndex];
+                this.partitionToExpose = Array.Find(this.guestMountable.MountableVolumes, delegate(IMountablePartition volume) { return volume.PartitionIndex == selectedVolumeIndex; });
                 this.partitionToExpose.ExposedPath = this.MountedDriveLetter.Path;
                 OnDataChanged();
                 this.partitionToExpose.Mount();

@@ -188,7 +188,7 @@ namespace MountToolLib.Mountables
                         return;
                     }
 
-                    this.partitionToExpose = hostMountable.MountableVolumes[selectedVolumeIndex];
+                    this.partitionToExpose = Array.Find(hostMountable.MountableVolumes, delegate(IMountablePartition volume) { return volume.PartitionIndex == selectedVolumeIndex; });
 
                     if (MountedDriveLetter != null)
                     {
@@ -239,7 +239,7 @@ namespace MountToolLib.Mountables
                 }
                 throw new FileNotFoundException(lsExFileNotFound, desiredHostedPath);
             }
-            if (MountedDriveLetter == null || MountedDriveLetter == DriveLetter.None)
+            if (MountedDriveLetter != null && MountedDriveLetter != DriveLetter.None)
             {
                 string driveName = this.originalVolumeInfo.MountedVolumeLabel;
                 try

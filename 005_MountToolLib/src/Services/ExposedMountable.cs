@@ -96,6 +96,7 @@ namespace MountToolLib.Services
             if (realClients.Count == 0)
             {
                 this.clientIdList.Clear();
+                this.clients.Clear();
                 return;
             }
 
@@ -113,7 +114,8 @@ namespace MountToolLib.Services
             removedClients.ForEach(
                 delegate(Guid clientToRemove)
                 {
-                    this.clientIdList.Remove(clientToRemove);                    
+                    this.clientIdList.Remove(clientToRemove);
+                    this.clients.Remove(clientToRemove);
                 });
         }
 
@@ -129,6 +131,7 @@ namespace MountToolLib.Services
             {
                 // A mount that is no longer mounted has no users, so the list is dropped.
                 clientIdList.Clear();
+                clients.Clear();
                 return;
             }
             else if (args.Mountable.SourcePath.ToLower() != this.Mountable.SourcePath.ToLower())
@@ -151,6 +154,7 @@ namespace MountToolLib.Services
             // Record the intention to use this ExposedMountable where it exists in the exposedMountables list, so we know to only
             // unmount it when all clients are done.
             clientIdList.Add(args.TaskId);
+            clients.Add(args.TaskId);
         }
 
         /// <summary>
@@ -164,6 +168,7 @@ namespace MountToolLib.Services
             if (!this.Mountable.IsMounted)
             {
                 clientIdList.Clear();
+                clients.Clear();
                 return;
             }
             // Unknown clients are ignored and IsHandled stays false.
@@ -179,6 +184,7 @@ namespace MountToolLib.Services
             // Remove the intention to use this Mountable and look for people using different mounts
 
             clientIdList.Remove(args.TaskId);
+            clients.Remove(args.TaskId);
             // List.Remove drops one occurrence, so an id added twice needs two releases.
             args.IsHandled = true;
         }

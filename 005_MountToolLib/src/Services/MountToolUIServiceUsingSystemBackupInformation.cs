@@ -163,9 +163,9 @@ namespace MountToolLib.Services
             }
             {
                 List<Guid> listKeys = new List<Guid>(mountList.Keys);
-                // CheckClients runs on every Init, even when nothing was rebuilt, and its result
-                // can also force a save.
-                changed |= mountablesService.CheckClients(listKeys);
+                // CheckClients runs on every Init, even when nothing was rebuilt; it returns false
+                // when it unmounted orphans, which must then be saved.
+                changed |= !mountablesService.CheckClients(listKeys);
                 if (changed)
                 {
                     this.SaveSettings();

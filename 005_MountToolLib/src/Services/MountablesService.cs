@@ -202,6 +202,7 @@ namespace MountToolLib.Services
                     args.Mountable.Unmount();
                 }
             }                
+            SaveSettings();
         }
 
         public void UnexposeMountable(UnexposeMountableEventArgs args)
@@ -228,6 +229,7 @@ namespace MountToolLib.Services
             }
 
             args.IsHandled = true;
+            SaveSettings();
         }
         #endregion
     }

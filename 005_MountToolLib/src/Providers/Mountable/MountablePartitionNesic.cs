@@ -10,13 +10,13 @@ namespace MountToolLib.Providers.Mountable
 	[Serializable]
 	class MountablePartitionNesic : DataChangedSettingsObject, IMountablePartition
 	{
-		int partitionIndex;
-		int partitionNumber = 1; //effectively 1-based (partitionnumber == partitionindex+1)
-		ulong size;
-		string volumeName;
-		bool isMounted;
-		string sourcePath;
-		string exposedPath;
+		[WelmeVio.Settings.Setting] int partitionIndex;
+		[WelmeVio.Settings.Setting] int partitionNumber = 1; //effectively 1-based (partitionnumber == partitionindex+1)
+		[WelmeVio.Settings.Setting] ulong size;
+		[WelmeVio.Settings.Setting] string volumeName;
+		[WelmeVio.Settings.Setting] bool isMounted;
+		[WelmeVio.Settings.Setting] string sourcePath;
+		[WelmeVio.Settings.Setting] string exposedPath;
 
 		public MountablePartitionNesic(string sourceVHDpath, PARTITION_INFORMATION partInfo)
 		{
@@ -26,6 +26,10 @@ namespace MountToolLib.Providers.Mountable
 			partitionIndex = partInfo.PartitionNumber - 1;
 			size = partInfo.PartitionLength;
 			volumeName = "";
+		}
+
+		public MountablePartitionNesic(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
+		{
 		}
 
 		public int PartitionIndex

@@ -91,6 +91,7 @@ namespace MountToolLib.Providers.Mountable
 				{
 					throw new ApplicationException(lsExCannotChangeMountPoint);
 				}
+				exposedPath = value;
 			}
 		}
 
