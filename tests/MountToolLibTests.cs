@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using MountToolLib;
+using MountToolLib.Providers;
 using MountToolLib.Providers.Mountable;
+using MountToolLib.Providers.VSS;
 using MountToolLib.Providers.VHD;
 using MountToolLib.Services;
 using WelmeVio.IO;
@@ -55,6 +57,177 @@ namespace Tests
 			Directory.CreateDirectory(vhd + ".p1");
 			File.WriteAllText(Path.Combine(vhd + ".p1", "hello.txt"), "hello");
 			return vhd;
+		}
+
+		private const string VolumeId = "882b76b1-1a8d-45c7-afd6-df3db42c2814";
+
+		/// <summary>A backup set of PC1's C: under <c>backupRoot</c>, with the components metadata that names the volume.</summary>
+		public static string MakeBackupSet(string backupRoot, string setName)
+		{
+			string set = Path.Combine(backupRoot, "WindowsImageBackup", "PC1", setName);
+			Directory.CreateDirectory(set);
+			MakeVhd(set, VolumeId + ".vhd", 0x07);
+			File.WriteAllText(Path.Combine(set, VolumeId + ".vhd.p1", "set.txt"), setName);
+			string asr = "<AsrSif><System MachineName=\"PC1\"/><FixedVolumes><Volume DosPath=\"C:\" VolumeGuid=\"\\\\?\\Volume{" + VolumeId + "}\\\" Label=\"OS\"/></FixedVolumes></AsrSif>";
+			System.Xml.XmlDocument components = new System.Xml.XmlDocument();
+			components.LoadXml("<Components><BACKUP_METADATA/></Components>");
+			((System.Xml.XmlElement)components.DocumentElement.FirstChild).SetAttribute("metadata", asr);
+			components.Save(Path.Combine(set, "0001_Components.xml"));
+			return set;
+		}
+
+		[Fact]
+		public void ListsBackupsInAFolderAndMountsTheLatest()
+		{
+			MakeBackupSet("backups", "Backup 2026-12-01 030405");
+			MakeBackupSet("backups", "Backup 2026-12-08 030405");
+			int notChecked;
+			List<IBackupInformation> backups = service.GetAvailableBackups(Path.GetFullPath("backups"), SnapshotTypes.All, out notChecked);
+			Assert.Equal(2, backups.Count);
+			IBackupInformation latest = backups.Find(b => b.DateTime == new DateTime(2026, 12, 8, 3, 4, 5));
+			Assert.Equal("PC1", latest.OriginalMachineName);
+			IMountableDrive drive = latest.AvailableDrives[0];
+			Assert.Equal("C: (OS)", drive.OriginalSourceString);
+
+			drive.MountedDriveLetter = new DriveLetter('T');
+			service.Mount(drive);
+			Assert.Equal("Backup 2026-12-08 030405", File.ReadAllText("T:/set.txt"));
+			service.Unmount(drive);
+			Assert.False(Directory.Exists("T:"));
+
+			Directory.CreateDirectory("empty");
+			Assert.Empty(service.GetAvailableBackups(Path.GetFullPath("empty"), SnapshotTypes.All, out notChecked));
+		}
+
+		[Fact]
+		public void RestorePointsAreCappedToTheLatest()
+		{
+			MakeBackupSet("backups", "Backup 2026-12-01 030405");
+			MakeBackupSet("backups", "Backup 2026-12-15 030405");
+			MakeBackupSet("backups", "Backup 2026-12-08 030405");
+			int notChecked;
+			service.MaxRestorePoints = 2;
+			try
+			{
+				List<IBackupInformation> backups = service.GetAvailableBackups(Path.GetFullPath("backups"), SnapshotTypes.All, out notChecked);
+				Assert.Equal(new[] { 15, 8 }, backups.ConvertAll(b => b.DateTime.Day));
+				Assert.Equal(1, notChecked);
+			}
+			finally
+			{
+				service.MaxRestorePoints = 0;
+			}
+			Assert.Empty(service.GetAvailableBackups(Path.GetFullPath("backups"), SnapshotTypes.HyperV, out notChecked));
+		}
+
+		[Fact]
+		public void GuestDriveInAHostBackupMounts()
+		{
+			string set = MakeBackupSet("host", "Backup 2026-12-08 030405");
+			string vms = Path.Combine(set, VolumeId + ".vhd.p1", "VMs");
+			Directory.CreateDirectory(vms);
+			MakeVhd(vms, "g1.vhd", 0x07);
+			File.WriteAllText(Path.Combine(set, "0001_Writer66841cd4-6ded-4f4b-8f17-fd23f8ddc3de.xml"),
+				"<WRITER_METADATA><COMPONENT componentName=\"{5f3b1f7e-0000-4000-8000-000000000001}\" caption=\"Online\\g1\"><FILELIST path=\"C:\\VMs\" filespec=\"g1.vhd\"/></COMPONENT></WRITER_METADATA>");
+
+			int notChecked;
+			IBackupInformation host = service.GetAvailableBackups(Path.GetFullPath("host"), SnapshotTypes.HyperV, out notChecked)[0];
+			IBackupInformation guest = host.AvailableGuests[0];
+			Assert.Equal("g1", guest.OriginalMachineName);
+			IMountableDrive drive = guest.AvailableDrives[0];
+			drive.MountedDriveLetter = new DriveLetter('G');
+			service.Mount(drive);
+			Assert.Equal("hello", File.ReadAllText("G:/hello.txt"));
+			service.Unmount(drive);
+			Assert.Empty(Directory.GetFileSystemEntries(".", "?:"));
+			Assert.Empty(service.GetAvailableBackups(Path.GetFullPath("host"), SnapshotTypes.NonHyperV, out notChecked));
+		}
+
+		/// <summary>A VSS snapshot of C: made in the stand-in's state folder, holding a backup.</summary>
+		private Guid MakeSnapshot(int attributes)
+		{
+			Guid id = Guid.NewGuid();
+			string folder = Path.Combine(root, "stubs", "vss", "snapshots", id.ToString());
+			Directory.CreateDirectory(Path.Combine(folder, "root", "WindowsImageBackup", "PC1"));
+			File.WriteAllText(Path.Combine(folder, "volume"), "C:\\");
+			File.WriteAllText(Path.Combine(folder, "created"), "2026-12-08T03:04:05Z");
+			File.WriteAllText(Path.Combine(folder, "machine"), "PC1");
+			File.WriteAllText(Path.Combine(folder, "attributes"), attributes.ToString());
+			return id;
+		}
+
+		[Fact]
+		public void SnapshotExposesAndUnexposes()
+		{
+			Guid id = MakeSnapshot(0);
+			Assert.Equal(new List<DriveLetter> { new DriveLetter('C') }, service.GetLocalDrivesWithSnapshots(false));
+			IVSSBackupLocationProperties point = (IVSSBackupLocationProperties)new VSSSnapshotInformation().GetRestorePoints(new DriveLetter('C'))[0];
+			Assert.Equal(id, point.VssSnapshotGuid);
+
+			ISnapshotMountable snapshot = MountToolConfiguration.CreateSnapshotMountable(Guid.NewGuid(), point);
+			snapshot.Mount();
+			Assert.True(snapshot.IsMounted);
+			string exposed = snapshot.ExposedPath;
+			Assert.True(Directory.Exists(Path.Combine(exposed, "WindowsImageBackup", "PC1")));
+			snapshot.Unmount();
+			Assert.False(snapshot.IsMounted);
+			Assert.False(Directory.Exists(exposed));
+		}
+
+		private class ShadowCopy : IVSSBackupLocationProperties
+		{
+			public Guid VssSnapshotGuid { get; set; }
+			public string DeviceSnapshotPath { get { return @"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy12"; } }
+			public DriveLetter CurrentSourceDrive { get { return new DriveLetter('C'); } }
+			public DateTime RestorePoint { get { return new DateTime(2026, 12, 8); } }
+			public bool IsVSSBackup { get { return true; } }
+			public string OriginatingMachine { get { return "PC1"; } }
+			public string BackupPath { get { return DeviceSnapshotPath; } }
+			public string FullDataPath { get { return DeviceSnapshotPath; } }
+		}
+
+		[Fact]
+		public void PathsTranslateThroughAnExposedSnapshot()
+		{
+			ISnapshotMountable snapshot = MountToolConfiguration.CreateSnapshotMountable(Guid.NewGuid(), new ShadowCopy { VssSnapshotGuid = MakeSnapshot(0) });
+			Assert.Equal(@"C:\x.vhd", snapshot.TranslatePath(@"C:\x.vhd"));
+			snapshot.Mount();
+			string exposed = snapshot.ExposedPath.TrimEnd('\\');
+			Assert.Equal(exposed + @"\WindowsImageBackup\x.vhd", snapshot.TranslatePath(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy12\WindowsImageBackup\x.vhd"));
+			Assert.Equal(exposed + @"\data\y.vhd", snapshot.TranslatePath(@"D:\data\y.vhd"));
+			Assert.Equal("WindowsImageBackup", snapshot.GetRelativePathFromSnapshotRoot(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy12\WindowsImageBackup"));
+			snapshot.Unmount();
+
+			ISnapshotMountable accessible = MountToolConfiguration.CreateSnapshotMountable(Guid.NewGuid(), new ShadowCopy { VssSnapshotGuid = MakeSnapshot(4) });
+			accessible.Mount();
+			Assert.Equal(@"\\localhost\C$\@GMT-2026.12.08-00.00.00\", accessible.ExposedPath);
+			accessible.Unmount();
+		}
+
+		[Fact]
+		public void ExploreAndNetworkDrivesGoThroughTheTools()
+		{
+			string tools = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/tools"));
+			File.Copy(Path.Combine(tools, "explorer.exe"), "explorer.exe");
+			Directory.CreateDirectory("M:");
+			new ExploreMounted().Browse("M:");
+			string record = Path.Combine(root, "stubs", "explorer.txt");
+			for (int i = 0; i < 50 && !File.Exists(record); i++)
+				System.Threading.Thread.Sleep(100);
+			Assert.Equal("M:", File.ReadAllText(record).Trim());
+
+			Directory.CreateDirectory(Path.Combine(root, "stubs"));
+			File.WriteAllText(Path.Combine(root, "stubs", "netuse.txt"), "Z:\t\\\\srv\\share\nY:\t\\\\nas\\data\n");
+			string path = Environment.GetEnvironmentVariable("PATH");
+			Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
+			try
+			{
+				Assert.Equal(new List<DriveLetter> { new DriveLetter('Z'), new DriveLetter('Y') }, DiskIO.GetNetworkDrives());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+			}
 		}
 
 		[Fact]

@@ -72,11 +72,17 @@ namespace MountToolLib.Providers.SystemBackup
 			this.properties = properties;
 		}
 
+		/// <summary>The metadata the writer left in the backup (..._Writer&lt;writer id&gt;.xml), or null.</summary>
+		private string WriterMetadata(VSSWriter writer)
+		{
+			string directory = VHDBackupHelper.GetVHDBackupDirectory(properties.OriginatingMachine, properties.BackupPath);
+			return VHDBackupHelper.SearchFilePath(directory, "*_Writer" + writerIds[writer] + ".xml");
+		}
+
 		/// <summary>Whether the backup holds the components of the writer.</summary>
 		public bool HasWriter(VSSWriter writer)
 		{
-			string directory = VHDBackupHelper.GetVHDBackupDirectory(properties.OriginatingMachine, properties.BackupPath);
-			return VHDBackupHelper.SearchFilePath(directory, "*" + writerIds[writer] + "*.xml") != null;
+			return WriterMetadata(writer) != null;
 		}
 
 		/// <summary>
@@ -92,11 +98,25 @@ namespace MountToolLib.Providers.SystemBackup
 			if (!information.HasValue)
 				information = VHDBackupInformation_DelayedBruteForce.Populate(machine, properties.BackupPath);
 
+			DriveVolumeInfo[] hostVolumes = information.Value.Drives;
 			List<IMountableDrive> drives = new List<IMountableDrive>();
-			foreach (DriveVolumeInfo drive in information.Value.Drives)
+			foreach (DriveVolumeInfo drive in hostVolumes)
 				drives.Add(new MountableDrive(drive, properties));
 			string name = string.IsNullOrEmpty(information.Value.MachineName) ? machine : information.Value.MachineName;
-			return new MachineBackup(name, properties.RestorePoint, drives.ToArray(), new IBackupInformation[0]);
+
+			// The guests of a Hyper-V host, each disk of them mounted from inside the host's volumes.
+			List<IBackupInformation> guests = new List<IBackupInformation>();
+			if (HasWriter(VSSWriter.HyperV))
+			{
+				foreach (GuestVHDBackupInformation guest in GuestVHDBackupInformation.FromWriterMetadata(VHDBackupHelper.GetXMLDocument(WriterMetadata(VSSWriter.HyperV))))
+				{
+					List<IMountableDrive> guestDrives = new List<IMountableDrive>();
+					foreach (DriveVolumeInfo disk in guest.Drives)
+						guestDrives.Add(new GuestMountableDrive(hostVolumes, properties, guest, disk.LogicalPath));
+					guests.Add(new HyperVGuestMachineBackup(guest, name, properties.RestorePoint, guestDrives.ToArray()));
+				}
+			}
+			return new MachineBackup(name, properties.RestorePoint, drives.ToArray(), guests.ToArray());
 		}
 	}
 }

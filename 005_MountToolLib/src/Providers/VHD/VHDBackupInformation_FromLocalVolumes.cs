@@ -32,7 +32,7 @@ namespace MountToolLib.Providers.VHD
                     // A failed label lookup does not stop the volume from being added.
                     try
                     {
-                        string label = Volume.GetVolumeLabel(Drive.Path);
+                        volumeName = Volume.GetVolumeLabel(Drive.Path);
                     }
                     catch
                     {
