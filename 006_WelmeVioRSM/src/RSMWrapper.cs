@@ -282,7 +282,7 @@ namespace WelmeVio.RSM
 				//get the type of the drive by drive type guid
 				typeInfo = GetDriveTypeInfoByGuid(driveInfo.DriveType);
 				//check if the type of drive is DEVICE_TAPE
-				if (typeInfo.DeviceType == DeviceType.TapeDrive) {
+				if (typeInfo.DeviceType == DeviceType.Tape) {
 					tapeDrives.Add(driveGuid);
 				}
 			}
@@ -751,7 +751,7 @@ namespace WelmeVio.RSM
 			int ret = -2;
 			try {
 				LogEvent(EventLevel.Debug, String.Format(AccessLibraryDoorText, libraryGuid.ToString()));
-				Calls.AccessNtmsLibraryDoor(SessionHandle, ref libraryGuid, NtmsInventoryMethod.NTMS_INVENTORY_FAST);
+				ret = Calls.AccessNtmsLibraryDoor(SessionHandle, ref libraryGuid, NtmsInventoryMethod.NTMS_INVENTORY_FAST);
 			} catch (Exception ex) {
 				NTMSErrorHandler.ExceptionHandler(CFunction.AccessDoor, ex);
 			}
@@ -913,7 +913,7 @@ namespace WelmeVio.RSM
 		private int EnableObject(Guid objGuid, NtmsObjectsTypes type) {
 			LogEvent(EventLevel.Debug, String.Format(EnableObjectText, type.ToString(), objGuid.ToString()));
 			int ret = -2;
-			Calls.EnableNtmsObject(SessionHandle, type, ref objGuid);
+			ret = Calls.EnableNtmsObject(SessionHandle, type, ref objGuid);
 			NTMSErrorHandler.ResultHandler(ret, CFunction.Enable);
 			return ret;
 		}
@@ -921,7 +921,7 @@ namespace WelmeVio.RSM
 		private int DisableObject(Guid objGuid, NtmsObjectsTypes type) {
 			LogEvent(EventLevel.Debug, String.Format(DisableObjectText, type.ToString(), objGuid.ToString()));
 			int ret = -2;
-			Calls.EnableNtmsObject(SessionHandle, type, ref objGuid);
+			ret = Calls.DisableNtmsObject(SessionHandle, type, ref objGuid);
 			NTMSErrorHandler.ResultHandler(ret, CFunction.Disable);
 			return ret;
 		}

@@ -79,7 +79,7 @@ namespace WelmeVio.RSM
     private DriveInfo info;
     private Guid guid;
 
-    private const int INVENTORY_WAIT_TIME = 120;
+    private const int INVENTORY_WAIT_TIME = 120000;
 
     #endregion
 

@@ -34,7 +34,7 @@ namespace WelmeVio.Logging
 			Log("Information", category, "", message);
 		}
 
-		private static void Log(string level, string category, string code, string message)
+		internal static void Log(string level, string category, string code, string message)
 		{
 			string line = string.Format("{0:yyyy-MM-dd HH:mm:ss}\t{1}\t{2}\t{3}\t{4}", DateTime.Now, level, category, code, message);
 			try

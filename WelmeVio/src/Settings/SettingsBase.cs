@@ -12,6 +12,34 @@ namespace WelmeVio.Settings
 	{
 	}
 
+	/// <summary>Says what the settings of a class are about, for whoever edits them.</summary>
+	[AttributeUsage(AttributeTargets.Class)]
+	public class SettingContextAttribute : Attribute
+	{
+		private string description;
+		private string section;
+
+		public SettingContextAttribute(string description) : this(description, "")
+		{
+		}
+
+		public SettingContextAttribute(string description, string section)
+		{
+			this.description = description;
+			this.section = section;
+		}
+
+		public string Description
+		{
+			get { return description; }
+		}
+
+		public string Section
+		{
+			get { return section; }
+		}
+	}
+
 	/// <summary>Marks a field that is not persisted.</summary>
 	[AttributeUsage(AttributeTargets.Field)]
 	public class NonSettingAttribute : Attribute

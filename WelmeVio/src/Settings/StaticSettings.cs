@@ -7,9 +7,13 @@ namespace WelmeVio.Settings
 	/// <summary>Static [Setting] fields of a class, kept as one table under "Static.&lt;class&gt;".</summary>
 	public static class StaticSettings
 	{
-		/// <summary>Sets each static [Setting] field that is kept; the others keep their defaults.</summary>
+		/// <summary>
+		/// Sets each static [Setting] field that is kept, and the class's localized texts; the others
+		/// keep their defaults.
+		/// </summary>
 		public static void Load(Type type)
 		{
+			WelmeVio.Globalization.LocalizedSettings.Load(type);
 			byte[] data = SettingsBase.Read("Static." + type.FullName);
 			if (data == null)
 				return;
