@@ -165,6 +165,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void LauncherShowsTheServiceMessageForAnUnknownJob()
+		{
+			// Under a display the message box waits for a click: the launcher stays up, queues nothing.
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManualLauncher.exe") + "\" Unknown");
+			start.UseShellExecute = false;
+			using (System.Diagnostics.Process launcher = System.Diagnostics.Process.Start(start))
+			{
+				Assert.False(launcher.WaitForExit(4000));
+				launcher.Kill();
+			}
+			Assert.Empty(SettingsStore.Keys(typeof(BackupJobExecution).Name));
+		}
+
+		[Fact]
 		public void SettingsRoundTripLocallyAndThroughTheServer()
 		{
 			SampleSettings settings = new SampleSettings();

@@ -100,6 +100,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void WithoutMetadataEachBackedUpVhdIsTried()
+		{
+			string set = MakeBackupSet("plain", "Backup 2026-12-08 030405");
+			File.Delete(Path.Combine(set, "0001_Components.xml"));
+			int notChecked;
+			IMountableDrive drive = service.GetAvailableBackups(Path.GetFullPath("plain"), SnapshotTypes.All, out notChecked)[0].AvailableDrives[0];
+			drive.MountedDriveLetter = new DriveLetter('U');
+			service.Mount(drive);
+			Assert.Equal("Backup 2026-12-08 030405", File.ReadAllText("U:/set.txt"));
+			service.Unmount(drive);
+			Assert.False(Directory.Exists("U:"));
+		}
+
+		[Fact]
 		public void RestorePointsAreCappedToTheLatest()
 		{
 			MakeBackupSet("backups", "Backup 2026-12-01 030405");
