@@ -99,7 +99,8 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 	/// <summary>
 	/// Backs a job up with NTBackup: the selections go into a UTF-16 selection file (one path a
 	/// line, a trailing separator for a folder taken whole, " /Exclude" for a path left out), and
-	/// "ntbackup backup @&lt;selection file&gt; /J &lt;job&gt; /F &lt;backup file&gt;" writes the backup file.
+	/// "ntbackup backup @&lt;selection file&gt; /J &lt;job&gt;" writes the backup, to a file (/F) or
+	/// to a tape of a media pool (/P).
 	/// </summary>
 	[Serializable]
 	public class NTBackupEngine : BackupEngine
@@ -151,14 +152,28 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 
 		public override void Run(BackupJob job, string executionKey)
 		{
-			LocalDirectoryForFile local = job.Destination as LocalDirectoryForFile;
-			if (local == null)
-				throw new ApplicationException("NTBackup Engine does not support " + job.Destination.GetType().Name + "!");
-			FixedMostRecentFull scheme = local.BackupScheme as FixedMostRecentFull;
-			string fileName = scheme != null && !string.IsNullOrEmpty(scheme.BackupFilename) ? scheme.BackupFilename : job.Name + ".bkf";
-			DateTime now = DateTime.Now;
-			fileName = fileName.Replace("%YEAR%", now.ToString("yyyy")).Replace("%MONTH%", now.ToString("MM")).Replace("%DAY%", now.ToString("dd"));
-			string backupFile = Path.Combine(local.DestinationPath, fileName);
+			// A file destination gets the backup file (/F): a local directory, or an optical drive's
+			// local cache that the disc is burnt from; a tape drive takes it from its media pool (/P).
+			string target;
+			SingleTapeDrive tape = job.Destination as SingleTapeDrive;
+			if (tape != null)
+				target = string.Format("/P \"{0}\" /UM", tape.MediaPoolName);
+			else
+			{
+				string directory;
+				if (job.Destination is LocalDirectoryForFile)
+					directory = ((LocalDirectoryForFile)job.Destination).DestinationPath;
+				else if (job.Destination is OpticalDriveForFile && ((OpticalDriveForFile)job.Destination).HasLocalCache)
+					directory = ((OpticalDriveForFile)job.Destination).LocalCache.Directory;
+				else
+					throw new ApplicationException("NTBackup Engine does not support " + job.Destination.GetType().Name + "!");
+				FixedMostRecentFull scheme = job.Destination.BackupScheme as FixedMostRecentFull;
+				string fileName = scheme != null && !string.IsNullOrEmpty(scheme.BackupFilename) ? scheme.BackupFilename : job.Name + ".bkf";
+				DateTime now = DateTime.Now;
+				fileName = fileName.Replace("%YEAR%", now.ToString("yyyy")).Replace("%MONTH%", now.ToString("MM")).Replace("%DAY%", now.ToString("dd"));
+				Directory.CreateDirectory(directory);
+				target = string.Format("/F \"{0}\"", Path.Combine(directory, fileName));
+			}
 
 			List<string> lines = new List<string>();
 			foreach (FileSelection selection in selections.FileSelections)
@@ -171,9 +186,8 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 			string selectionFile = Path.Combine(Path.Combine(WelmeVio.Settings.SettingsStore.Folder, "Selections"), executionKey + ".bks");
 			Directory.CreateDirectory(Path.GetDirectoryName(selectionFile));
 			File.WriteAllLines(selectionFile, lines.ToArray(), Encoding.Unicode);
-			Directory.CreateDirectory(local.DestinationPath);
 
-			ProcessStartInfo start = new ProcessStartInfo("ntbackup", string.Format("backup \"@{0}\" /J \"{1}\" /F \"{2}\"", selectionFile, job.Name, backupFile));
+			ProcessStartInfo start = new ProcessStartInfo("ntbackup", string.Format("backup \"@{0}\" /J \"{1}\" {2}", selectionFile, job.Name, target));
 			start.UseShellExecute = false;
 			using (Process ntbackup = Process.Start(start))
 			{
