@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using WelmeVio.BA.BackupDestinations;
 using WelmeVio.BA.BackupDestinations.Fixed;
 using WelmeVio.BA.BackupEngines.NTBackup;
 using WelmeVio.BA.BackupJobs;
@@ -39,14 +40,20 @@ namespace Tests
 		}
 
 		/// <summary>Stores a job backing <c>selected</c> up to out/, queues a run and returns its execution key.</summary>
-		private string Queue(string name, string selected)
+		private string Queue(string name, string selected, BackupDestination destination = null, params FileExclusionSelection[] exclusions)
 		{
 			BackupJob job = new BackupJob();
 			job.Name = name;
 			job.BackupEngine = new NTBackupEngine();
-			((NTBackupSelectionsCollection)job.Selections).FileSelections.AddSelection(new FileSelection(new DPTreeView.PathInfo(selected), true, true));
-			LocalDirectoryForFile destination = new LocalDirectoryForFile();
-			destination.DestinationPath = Path.Combine(root, "out");
+			NTBackupSelectionsCollection selections = (NTBackupSelectionsCollection)job.Selections;
+			selections.FileSelections.AddSelection(new FileSelection(new DPTreeView.PathInfo(selected), true, true));
+			foreach (FileExclusionSelection exclusion in exclusions)
+				selections.FileExclusionSelections.AddSelection(exclusion);
+			if (destination == null)
+			{
+				destination = new LocalDirectoryForFile();
+				((LocalDirectoryForFile)destination).DestinationPath = Path.Combine(root, "out");
+			}
 			destination.BackupScheme = new FixedMostRecentFull();
 			job.Destination = destination;
 			jobs.AddJob(job);
@@ -74,16 +81,42 @@ namespace Tests
 			return output;
 		}
 
-		[Fact]
-		public void RunsPendingExecutionToSuccess()
+		private static string List(string backupFile)
 		{
-			string key = Queue("Nightly", Path.Combine(root, "src"));
+			return Finish(Process.Start(new ProcessStartInfo("tar", "-tf \"" + backupFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true }), 0);
+		}
+
+		[Fact]
+		public void RunsThePendingExecutionsJobToSuccessWithoutItsExclusions()
+		{
+			string src = Path.Combine(root, "src");
+			foreach (string file in new[] { "x.tmp", "notes.bak", "sub/y.tmp", "sub/notes.bak" })
+				File.WriteAllText(Path.Combine(src, file), file);
+			// Job 1 is named "2": the run of job 2 must still back job 2 up.
+			Queue("2", Path.Combine(root, "missing"));
+			string key = Queue("Nightly", src, null, new FileExclusionSelection("*.tmp", src + "/", true), new FileExclusionSelection("notes.bak", src, false));
+			Assert.Equal("2.1", key);
 			Finish(Start(key), 0);
 			Assert.Equal(BackupExecutionStatus.Succeeded, new BackupJobExecution(key).CurrentStatus);
-			Process tar = Process.Start(new ProcessStartInfo("tar", "-tf \"" + Path.Combine(root, "out", "Nightly.bkf") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-			string listing = Finish(tar, 0);
+			Assert.False(File.Exists(Path.Combine(root, "out", "2.bkf")));
+			string listing = List(Path.Combine(root, "out", "Nightly.bkf"));
 			Assert.Contains("src/a.txt", listing);
 			Assert.Contains("src/sub/b.txt", listing);
+			Assert.Contains("src/sub/notes.bak", listing);
+			Assert.DoesNotContain(".tmp", listing);
+			Assert.DoesNotContain("src/notes.bak", listing);
+		}
+
+		[Fact]
+		public void BacksUpToANetworkShare()
+		{
+			NASForFile share = new NASForFile();
+			share.ServerName = "srv";
+			share.RelativePath = @"\share\Backups";
+			string key = Queue("Shared", Path.Combine(root, "src"), share);
+			Finish(Start(key), 0);
+			Assert.Equal(BackupExecutionStatus.Succeeded, new BackupJobExecution(key).CurrentStatus);
+			Assert.Contains("src/a.txt", List(Path.Combine(root, "stubs", "shares", "srv", "share", "Backups", "Shared.bkf")));
 		}
 
 		[Fact]

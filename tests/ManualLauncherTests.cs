@@ -153,6 +153,8 @@ namespace Tests
 			jobs.RemoveJob(fetched);
 			Assert.Equal("2", jobs.FetchJob("Same").Key);
 			Assert.Equal("3", jobs.AddJob(NewJob("Third")));
+			jobs.RemoveJob(jobs.FetchJob("Third"));
+			Assert.Equal("4", jobs.AddJob(NewJob("Fourth")));
 
 			daemon.Kill();
 			Assert.Throws<InvalidOperationException>(() => jobs.ListJobs());

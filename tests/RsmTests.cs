@@ -107,6 +107,14 @@ namespace Tests
 			new TapeDrive(Drive).Dismount();
 			Assert.Throws<RSMNoTapeInDriveException>(() => new TapeDrive(Drive).GetTapeInDrive());
 			Assert.Throws<RSMException>(() => new TapeDrive(Drive).Eject());
+			Assert.False(new TapeDrive(Drive).WriteMTFHeader("Tuesday", "weekly"));
+			Assert.Equal(5023, new TapeDrive(Drive).Dismount());
+			Assert.Contains("Dismount failed: ", Log);
+			Assert.DoesNotContain("Eject failed: ", Log);
+
+			RSMWrapper rsm = new RSMWrapper(true);
+			Assert.Empty(rsm.GetDriveGuids(Guid.NewGuid()));
+			Assert.Empty(rsm.GetMediaPoolChildren(Guid.NewGuid()));
 		}
 
 		[Fact]

@@ -164,6 +164,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void DestinationInsideTheSourceIsNotCopiedIntoItself()
+		{
+			string inside = S("bk") + System.IO.Path.DirectorySeparatorChar;
+			Assert.Equal("", Run(0, src + System.IO.Path.DirectorySeparatorChar, inside));
+			Assert.Equal("beta", File.ReadAllText(S("bk/sub/b.txt")));
+			Assert.False(Directory.Exists(S("bk/bk")));
+		}
+
+		[Fact]
+		public void OnlyATrailingExcludeMarksAnExclusion()
+		{
+			Directory.CreateDirectory(S("Excluded"));
+			File.WriteAllText(S("Excluded/c.txt"), "gamma");
+			string bks = System.IO.Path.Combine(root, "sel.bks");
+			string sep = System.IO.Path.DirectorySeparatorChar.ToString();
+			File.WriteAllText(bks, S("Excluded") + sep + "\n" + "sub" + sep + "\n" + S("sub/b.txt") + " /Exclude \n", Encoding.Unicode);
+			Run(0, "-b", bks, src, dst);
+			Assert.Equal("gamma", File.ReadAllText(D("Excluded/c.txt")));
+			Assert.False(File.Exists(D("sub/b.txt")));
+			Assert.False(File.Exists(D("a.txt")));
+		}
+
+		[Fact]
 		public void ErrorsAreReportedAndTheRunGoesOn()
 		{
 			Assert.StartsWith("Error reading " + S("none"), Run(0, S("none"), dst));

@@ -370,6 +370,7 @@ namespace WelmeVio.RSM
 
 			if (ret != NtmsApiErrors.NTMS_SUCCESS) {
 				NTMSErrorHandler.ResultHandler(ret, CFunction.GetGuids);
+				nCount = 0;
 			}
 			// When no objects exist the count comes back as zero while the buffer still holds one
 			// empty Guid. Returning an empty array keeps Guid.Empty out of callers' loops.
@@ -614,7 +615,7 @@ namespace WelmeVio.RSM
 			}
 
 			if (ret != NtmsApiErrors.NTMS_SUCCESS) {
-				NTMSErrorHandler.ResultHandler(ret, CFunction.Eject);
+				NTMSErrorHandler.ResultHandler(ret, CFunction.Dismount);
 			}
 			return ret;
 		}

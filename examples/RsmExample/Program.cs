@@ -4,7 +4,7 @@ using WelmeVio.RSM;
 namespace RsmExample
 {
 	/// <summary>
-	/// Lists the tape drives, shows the tape in the first and its pool, then dismounts it, mounts it
+	/// Lists the tape drives, shows the tape in the first that holds one and its pool, then dismounts it, mounts it
 	/// again, frees it and ejects it, printing the code each returns.
 	/// </summary>
 	public class Program
@@ -17,8 +17,24 @@ namespace RsmExample
 			if (drives.Length == 0)
 				return 1;
 
-			TapeDrive drive = drives[0];
-			Tape tape = drive.GetTapeInDrive();
+			// The first drive that holds a tape; an empty drive gives the library's message.
+			TapeDrive drive = null;
+			Tape tape = null;
+			foreach (TapeDrive listed in drives)
+			{
+				try
+				{
+					tape = listed.GetTapeInDrive();
+					drive = listed;
+					break;
+				}
+				catch (WelmeVio.RSM.Exceptions.RSMNoTapeInDriveException ex)
+				{
+					Console.WriteLine("{0}: {1}", listed, ex.Message);
+				}
+			}
+			if (tape == null)
+				return 1;
 			Console.WriteLine("Tape in drive: {0}, pool {1} ({2})", tape.Name, tape.GetShortMediaPoolName(), tape.GetFullMediaPoolName());
 			Guid logicalMedia = tape.GetLogicalMedia()[0];
 

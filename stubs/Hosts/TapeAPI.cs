@@ -1,11 +1,14 @@
 // Stand-in for the tape hardware and the Win32 tape I/O (CreateFile on \\.\TapeN, WriteFile,
-// WriteTapemark, SetTapePosition, GetTapeParameters, GetTapePosition). Each device name is a
-// virtual tape in $WELMEVIO_STUBS/tapes/<device>/: "data" holds the blocks written, "marks" the
-// block numbers of its filemarks, "position" the block the head is at, and "capacity" its size in
-// bytes (64 MB when the file is missing). Writing at a position cuts off what lay beyond it.
+// WriteTapemark, SetTapePosition, GetTapeParameters, GetTapePosition). Opening a device finds the
+// tape that the RSM stand-in's model ($WELMEVIO_STUBS/rsm.xml) has in the drive of that device
+// name, and fails with "no media" when there is none. Each tape is kept in
+// $WELMEVIO_STUBS/tapes/<media id>/: "data" holds the blocks written, "marks" the block numbers of
+// its filemarks, "position" the block the head is at, and "capacity" its size in bytes (64 MB when
+// the file is missing). Writing at a position cuts off what lay beyond it.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Xml;
 using WelmeVio.Stubs;
 
 namespace WelmeVio.Compress
@@ -41,10 +44,27 @@ namespace WelmeVio.Compress
 
 		public TapeAPI(string deviceName)
 		{
-			folder = Path.Combine(Path.Combine(StandInState.Folder, "tapes"), deviceName.TrimStart('\\', '.'));
+			folder = Path.Combine(Path.Combine(StandInState.Folder, "tapes"), TapeInDrive(deviceName.TrimStart('\\', '.')));
 			Directory.CreateDirectory(folder);
 			string file = Path.Combine(folder, "position");
 			position = File.Exists(file) ? ulong.Parse(File.ReadAllText(file)) : 0;
+		}
+
+		/// <summary>The id of the media that the model has in the drive of that device name.</summary>
+		private static string TapeInDrive(string deviceName)
+		{
+			string model = Path.Combine(StandInState.Folder, "rsm.xml");
+			XmlDocument document = new XmlDocument();
+			if (File.Exists(model))
+			{
+				using (FileStream stream = new FileStream(model, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+					document.Load(stream);
+			}
+			XmlNode drive = document.SelectSingleNode("//RsmObject[Kind='Drive' and DeviceName='" + deviceName + "']/Id");
+			XmlNode media = drive == null ? null : document.SelectSingleNode("//RsmObject[Kind='Media' and Location='" + drive.InnerText + "']/Id");
+			if (media == null)
+				throw new IOException("No media in drive " + deviceName + ".");
+			return media.InnerText;
 		}
 
 		private string DataFile

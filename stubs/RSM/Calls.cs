@@ -1,7 +1,8 @@
 // Stand-in for ntmsapi.dll and the Removable Storage Manager service behind it: the calls the
 // tape library makes, done on the file-backed model of RsmModel.cs. Codes are RSM's: 0 success,
 // 6 bad session, 87 wrong struct size, 122 buffer too small, 170 drive busy, 4302 no such pool,
-// 4304 media offline, 4312 no such object (or not of the kind asked for), 5023 invalid state.
+// 4304 media offline, 4309 resource disabled, 4312 no such object (or not of the kind asked for),
+// 5023 invalid state.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -256,8 +257,13 @@ namespace WelmeVio.RSM.API
           return RsmModel.NotFound;
         if (media.Location == Guid.Empty)
           return RsmModel.MediaOffline;
+        if (!target.Enabled || !media.Enabled || !model.Find(target.Container, "Library").Enabled)
+          return RsmModel.ResourceDisabled;
         if (target.State == 1 && media.Location != driveId)
           return RsmModel.Busy;
+        RsmObject oldDrive = model.Find(media.Location, "Drive");
+        if (oldDrive != null && oldDrive != target)
+          oldDrive.State = 0;
         media.Location = driveId;
         media.MountedPartition = partition.Id;
         target.State = 1;
@@ -343,6 +349,8 @@ namespace WelmeVio.RSM.API
         RsmObject target = model.Find(libraryId, "Library");
         if (target == null)
           return RsmModel.NotFound;
+        if (!target.Enabled)
+          return RsmModel.ResourceDisabled;
         target.DoorAccesses++;
         model.Request(libraryId);
         return RsmModel.Success;

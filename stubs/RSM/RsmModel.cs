@@ -40,6 +40,7 @@ namespace WelmeVio.Stubs.Rsm
 		public int State;
 		/// <summary>Drive: its operational state (0 ready).</summary>
 		public int OperationalState;
+		/// <summary>Library, Drive, Media: a disabled one refuses mounts (and a library its door).</summary>
 		public bool Enabled = true;
 		/// <summary>Request: when it was made (UTC).</summary>
 		public DateTime Created;
@@ -52,6 +53,7 @@ namespace WelmeVio.Stubs.Rsm
 		public const int Success = 0;
 		public const int NotFound = 4312;
 		public const int MediaOffline = 4304;
+		public const int ResourceDisabled = 4309;
 		public const int Busy = 170;
 		public const int InvalidState = 5023;
 		public const int InvalidMediaPool = 4302;

@@ -73,6 +73,8 @@ namespace WelmeVio.Replicator
 			{
 				source = Path.GetFullPath(sourceRoot.LogicalPath);
 				destinationFull = Path.GetFullPath(destinationRoot.LogicalPath);
+				if (destinationFull.Length > Path.GetPathRoot(destinationFull).Length)
+					destinationFull = destinationFull.TrimEnd(Path.DirectorySeparatorChar);
 			}
 			catch (Exception ex)
 			{
@@ -125,7 +127,7 @@ namespace WelmeVio.Replicator
 
 		/// <summary>
 		/// Reads a UTF-16 selection file: one path a line, a trailing separator marks a folder taken
-		/// with all below it, and a "/Exclude" marker after the path makes the line an exclusion.
+		/// with all below it, and a " /Exclude" marker at the end of the line makes it an exclusion.
 		/// </summary>
 		private List<Selection> ReadSelections(string file, string source)
 		{
@@ -135,8 +137,11 @@ namespace WelmeVio.Replicator
 				if (line.Trim().Length == 0)
 					continue;
 				Selection rule = new Selection();
-				rule.Include = line.IndexOf("/Exclude") <= 0;
-				string path = line.Replace("/Exclude", "").Trim();
+				string path = line.TrimEnd();
+				rule.Include = !path.EndsWith(" /Exclude", StringComparison.Ordinal);
+				if (!rule.Include)
+					path = path.Substring(0, path.Length - " /Exclude".Length);
+				path = path.Trim();
 				rule.Folder = path.EndsWith("\\") || path.EndsWith("/");
 				rule.Path = Path.GetFullPath(Path.Combine(source, path)).TrimEnd(Path.DirectorySeparatorChar);
 				rules.Add(rule);

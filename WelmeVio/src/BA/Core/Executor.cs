@@ -48,7 +48,7 @@ namespace WelmeVio.BA.Core
 		{
 			try
 			{
-				job = FlexibleBADaemonProxy.Instance.Jobs.FetchJob(execution.JobKey);
+				job = FlexibleBADaemonProxy.Instance.Jobs.FetchJobByKey(execution.JobKey);
 			}
 			catch (Exception ex)
 			{

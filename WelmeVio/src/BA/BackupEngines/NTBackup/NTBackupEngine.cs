@@ -98,9 +98,10 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 
 	/// <summary>
 	/// Backs a job up with NTBackup: the selections go into a UTF-16 selection file (one path a
-	/// line, a trailing separator for a folder taken whole, " /Exclude" for a path left out), and
-	/// "ntbackup backup @&lt;selection file&gt; /J &lt;job&gt;" writes the backup, to a file (/F) or
-	/// to a tape of a media pool (/P).
+	/// line, a trailing separator for a folder taken whole, " /Exclude" for a path left out; an
+	/// excluded name may be a pattern, and "folder\**\name" excludes it in the folders below), and
+	/// "ntbackup backup @&lt;selection file&gt; /J &lt;job&gt;" writes the backup, to a file (/F) in
+	/// a folder or on a share, or to a tape of a media pool (/P).
 	/// </summary>
 	[Serializable]
 	public class NTBackupEngine : BackupEngine
@@ -152,7 +153,7 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 
 		public override void Run(BackupJob job, string executionKey)
 		{
-			// A file destination gets the backup file (/F): a local directory, or an optical drive's
+			// A file destination gets the backup file (/F): a local directory, a share, or an optical drive's
 			// local cache that the disc is burnt from; a tape drive takes it from its media pool (/P).
 			string target;
 			SingleTapeDrive tape = job.Destination as SingleTapeDrive;
@@ -161,7 +162,10 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 			else
 			{
 				string directory;
-				if (job.Destination is LocalDirectoryForFile)
+				NASForFile share = job.Destination as NASForFile;
+				if (share != null)
+					directory = @"\\" + share.ServerName + share.RelativePath;
+				else if (job.Destination is LocalDirectoryForFile)
 					directory = ((LocalDirectoryForFile)job.Destination).DestinationPath;
 				else if (job.Destination is OpticalDriveForFile && ((OpticalDriveForFile)job.Destination).HasLocalCache)
 					directory = ((OpticalDriveForFile)job.Destination).LocalCache.Directory;
@@ -171,8 +175,13 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 				string fileName = scheme != null && !string.IsNullOrEmpty(scheme.BackupFilename) ? scheme.BackupFilename : job.Name + ".bkf";
 				DateTime now = DateTime.Now;
 				fileName = fileName.Replace("%YEAR%", now.ToString("yyyy")).Replace("%MONTH%", now.ToString("MM")).Replace("%DAY%", now.ToString("dd"));
-				Directory.CreateDirectory(directory);
-				target = string.Format("/F \"{0}\"", Path.Combine(directory, fileName));
+				if (share != null)
+					target = string.Format("/F \"{0}\\{1}\"", directory.TrimEnd('\\'), fileName);
+				else
+				{
+					Directory.CreateDirectory(directory);
+					target = string.Format("/F \"{0}\"", Path.Combine(directory, fileName));
+				}
 			}
 
 			List<string> lines = new List<string>();
@@ -182,6 +191,12 @@ namespace WelmeVio.BA.BackupEngines.NTBackup
 				if (selection.Recursive && !path.EndsWith(Path.DirectorySeparatorChar.ToString()))
 					path += Path.DirectorySeparatorChar;
 				lines.Add(selection.Include ? path : path + " /Exclude");
+			}
+			foreach (FileExclusionSelection exclusion in selections.FileExclusionSelections)
+			{
+				lines.Add(Path.Combine(exclusion.Folder, exclusion.File) + " /Exclude");
+				if (exclusion.Recursive)
+					lines.Add(Path.Combine(Path.Combine(exclusion.Folder, "**"), exclusion.File) + " /Exclude");
 			}
 			string selectionFile = Path.Combine(Path.Combine(WelmeVio.Settings.SettingsStore.Folder, "Selections"), executionKey + ".bks");
 			Directory.CreateDirectory(Path.GetDirectoryName(selectionFile));

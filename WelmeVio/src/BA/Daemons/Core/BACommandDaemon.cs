@@ -19,6 +19,7 @@ namespace WelmeVio.BA.Daemons.Core
 		}
 
 		private const string JobPrefix = "Job.";
+		private const string LastJobKey = "LastJobKey";
 
 		public static BACommandDaemon CreateInstance(RunMode runMode)
 		{
@@ -29,7 +30,11 @@ namespace WelmeVio.BA.Daemons.Core
 
 		internal string AddJob(BackupJob job)
 		{
-			job.Key = NextNumber(JobPrefix).ToString();
+			// Keys only go up, so a removed job's key and executions never pass to a new job.
+			byte[] last = SettingsStore.Read(LastJobKey);
+			int key = Math.Max(NextNumber(JobPrefix), last == null ? 1 : (int)SettingsStore.Deserialize(last) + 1);
+			SettingsStore.Write(LastJobKey, SettingsStore.Serialize(key));
+			job.Key = key.ToString();
 			SaveJob(job);
 			return job.Key;
 		}
@@ -49,6 +54,11 @@ namespace WelmeVio.BA.Daemons.Core
 					return job;
 			}
 			throw new ArgumentException("There is no job named '" + jobName + "'.");
+		}
+
+		internal BackupJob FetchJobByKey(string key)
+		{
+			return LoadJob(key);
 		}
 
 		internal BackupJob[] ListJobs()

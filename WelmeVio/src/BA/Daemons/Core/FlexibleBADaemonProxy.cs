@@ -45,6 +45,7 @@ namespace WelmeVio.BA.Daemons.Core
 		{
 			Add,
 			Fetch,
+			FetchByKey,
 			List,
 			Remove,
 			RunNow
@@ -80,6 +81,8 @@ namespace WelmeVio.BA.Daemons.Core
 						return jobs.AddJob(job);
 					case Operation.Fetch:
 						return jobs.FetchJob(name);
+					case Operation.FetchByKey:
+						return jobs.FetchJobByKey(name);
 					case Operation.List:
 						return jobs.ListJobs();
 					case Operation.Remove:
@@ -110,6 +113,12 @@ namespace WelmeVio.BA.Daemons.Core
 		public BackupJob FetchJob(string jobName)
 		{
 			return (BackupJob)invoker.Invoke(new JobsCommand(Operation.Fetch, null, jobName, DateTime.MinValue));
+		}
+
+		/// <summary>A copy of the job of that key.</summary>
+		public BackupJob FetchJobByKey(string key)
+		{
+			return (BackupJob)invoker.Invoke(new JobsCommand(Operation.FetchByKey, null, key, DateTime.MinValue));
 		}
 
 		public BackupJob[] ListJobs()
