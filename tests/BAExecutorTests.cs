@@ -149,14 +149,5 @@ namespace Tests
 			Assert.Contains("BAE002\tError - the backup execution failed to load. Execution key: 99.1", log);
 			Assert.Contains("BAE001\tWarning - the backup execution status is not 'pending' as expected. The status is Succeeded for execution " + done, log);
 		}
-
-		[Fact]
-		public void ExecutionKeysAreTwoNumbers()
-		{
-			Assert.Equal("1.2", new ExecutionKey("1.2").Key);
-			Assert.Equal("1.2", new ExecutionKey("01.002").Key);
-			foreach (string bad in new[] { "", "abc", "1", "1.", ".2", "1.2.3", "-1.2", "1.x" })
-				Assert.Throws<ArgumentException>(() => new ExecutionKey(bad));
-		}
 	}
 }

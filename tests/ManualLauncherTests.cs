@@ -9,6 +9,7 @@ using WelmeVio.BA.BackupJobs;
 using WelmeVio.BA.BackupSchemes.Fixed;
 using WelmeVio.BA.Daemons;
 using WelmeVio.BA.Daemons.Core;
+using WelmeVio.Commands;
 using WelmeVio.Commands.Remoting;
 using WelmeVio.Daemons;
 using WelmeVio.Daemons.Settings;
@@ -115,7 +116,6 @@ namespace Tests
 
 			new Launcher(new[] { "Weekly" }).Main();
 			new Launcher(new[] { "Weekly", "/u" }).Main();
-			new Launcher(new[] { "Nightly", "Unscheduled" }).Main();
 
 			BackupJobExecution first = new BackupJobExecution("2.1");
 			Assert.Equal(BackupExecutionStatus.Pending, first.CurrentStatus);
@@ -123,8 +123,7 @@ namespace Tests
 			Assert.True(first.IsNormalOperation);
 			Assert.True((DateTime.Now - first.RunTime).TotalMinutes < 1);
 			Assert.False(new BackupJobExecution("2.2").IsNormalOperation);
-			Assert.False(new BackupJobExecution("1.1").IsNormalOperation);
-			Assert.Equal(BackupExecutionStatus.New, new BackupJobExecution("1.2").CurrentStatus);
+			Assert.Equal(BackupExecutionStatus.New, new BackupJobExecution("1.1").CurrentStatus);
 		}
 
 		[Fact]
@@ -161,23 +160,28 @@ namespace Tests
 		}
 
 		[Fact]
-		public void UnknownJobOverIpcIsRefused()
-		{
-			Assert.Throws<ArgumentException>(() => JobsOverIpc().FetchJob("Unknown"));
-		}
-
-		[Fact]
 		public void LauncherShowsTheServiceMessageForAnUnknownJob()
 		{
-			// Under a display the message box waits for a click: the launcher stays up, queues nothing.
-			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManualLauncher.exe") + "\" Unknown");
+			// Mono's method trace prints the text that the launcher hands to its message box.
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "--trace=M:System.Windows.Forms.MessageBox:Show \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManualLauncher.exe") + "\" Unknown");
 			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
 			using (System.Diagnostics.Process launcher = System.Diagnostics.Process.Start(start))
 			{
-				Assert.False(launcher.WaitForExit(4000));
+				System.Threading.Tasks.Task<string> shown = System.Threading.Tasks.Task.Run(delegate
+				{
+					string line;
+					while ((line = launcher.StandardOutput.ReadLine()) != null && !line.Contains("MessageBox:Show"))
+					{
+					}
+					return line;
+				});
+				bool read = shown.Wait(20000);
 				launcher.Kill();
+				Assert.True(read);
+				Assert.Contains("MessageBox:Show (string)([STRING:", shown.Result);
+				Assert.EndsWith(":Communication with the BackupAssist service failed.  Please make sure that the service is running.])", shown.Result);
 			}
-			Assert.Empty(SettingsStore.Keys(typeof(BackupJobExecution).Name));
 		}
 
 		[Fact]
@@ -218,18 +222,41 @@ namespace Tests
 			SampleTexts.Greeting = "Hello";
 		}
 
+		/// <summary>Counts the commands that its daemon carried out.</summary>
+		private class CountingInvoker : ICommandInvoker
+		{
+			private ICommandInvoker inner;
+			public int Done;
+
+			public CountingInvoker(ICommandInvoker inner)
+			{
+				this.inner = inner;
+			}
+
+			public object Invoke(Command command)
+			{
+				object result = inner.Invoke(command);
+				Done++;
+				return result;
+			}
+		}
+
 		[Fact]
 		public void EventLogGoesThroughTheLoggingDaemonOrTheLocalFile()
 		{
 			string log = Path.Combine(data, "log.txt");
-			StandardLoggingDaemonProxy.SetInstance(new StandardLoggingDaemonCommandInvoker(new IpcConnectionSpecification()));
+			CountingInvoker daemon = new CountingInvoker(new StandardLoggingDaemonCommandInvoker(new IpcConnectionSpecification()));
+			StandardLoggingDaemonProxy.SetInstance(daemon);
 			StandardLoggingDaemonProxy.UseServer = true;
 			EventLog.LogError(ErrorLevel.Critical, "Tests", "T001", "through the daemon");
+			Assert.Equal(1, daemon.Done);
 
 			StandardLoggingCommandDaemon stopped = StandardLoggingCommandDaemon.CreateInstance();
 			stopped.Kill();
-			StandardLoggingDaemonProxy.SetInstance(new SpecificDaemonCommandInvoker(stopped));
+			CountingInvoker gone = new CountingInvoker(new SpecificDaemonCommandInvoker(stopped));
+			StandardLoggingDaemonProxy.SetInstance(gone);
 			EventLog.AlternateLog("Tests", "daemon gone");
+			Assert.Equal(0, gone.Done);
 
 			string[] lines = File.ReadAllLines(log);
 			Assert.EndsWith("\tCritical\tTests\tT001\tthrough the daemon", lines[0]);

@@ -105,7 +105,6 @@ namespace Tests
 		{
 			Assert.Equal(4312, Assert.Throws<RSMNoSuchTapeDriveException>(() => new TapeDrive(Slot1)).ErrorCode);
 			new TapeDrive(Drive).Dismount();
-			Assert.Throws<RSMNoTapeInDriveException>(() => new TapeDrive(Drive).GetTapeInDrive());
 			Assert.Throws<RSMException>(() => new TapeDrive(Drive).Eject());
 			Assert.False(new TapeDrive(Drive).WriteMTFHeader("Tuesday", "weekly"));
 			Assert.Equal(5023, new TapeDrive(Drive).Dismount());

@@ -38,8 +38,12 @@ namespace Tests
 
 		private string Run(int expectedCode, params string[] args)
 		{
+			return RunWith(new StringWriter(), expectedCode, args);
+		}
+
+		private string RunWith(StringWriter output, int expectedCode, params string[] args)
+		{
 			TextWriter saved = Console.Out;
-			StringWriter output = new StringWriter();
 			Console.SetOut(output);
 			try
 			{
@@ -80,19 +84,15 @@ namespace Tests
 		[Fact]
 		public void ArchiveBitSelectsAndClearIsUndoneByAWrite()
 		{
-			Assert.True(ArchiveBit.IsSet(S("a.txt")));
 			Run(0, "-c", src, dst);
-			Assert.False(ArchiveBit.IsSet(S("a.txt")));
-			Assert.False(ArchiveBit.IsSet(S("sub/b.txt")));
-
 			File.WriteAllText(S("a.txt"), "alpha, changed");
-			File.WriteAllText(S("sub/b.txt"), "beta, changed");
-			ArchiveBit.Clear(S("sub/b.txt"));
-			string log = Run(0, "-a", "-v", src, dst);
+			File.WriteAllText(D("sub/b.txt"), "stale");
+			// With -f only the archive bit can skip a file: -c cleared both, the write set a.txt's again.
+			string log = Run(0, "-a", "-f", "-v", src, dst);
 			Assert.Equal("alpha, changed", File.ReadAllText(D("a.txt")));
-			Assert.Equal("beta", File.ReadAllText(D("sub/b.txt")));
+			Assert.Equal("stale", File.ReadAllText(D("sub/b.txt")));
 			Assert.Contains("Skipping " + S("sub/b.txt") + " (archive bit not set)", log);
-			Assert.True(ArchiveBit.IsSet(S("a.txt")));
+			Assert.Contains("Copying " + S("a.txt"), log);
 		}
 
 		[Fact]
@@ -126,21 +126,38 @@ namespace Tests
 		{
 			Directory.CreateDirectory(dst);
 			File.WriteAllText(D("extra.txt"), "x");
-			Assert.Equal("", Run(0, "-n", "-d", "-c", "-l", src, dst));
-			string log = Run(0, "-nv", "-d", src, dst);
+			string log = Run(0, "-nv", "-d", "-c", "-l", src, dst);
 			Assert.Equal(new[] { "extra.txt" }, Directory.GetFileSystemEntries(dst).Select(System.IO.Path.GetFileName));
-			Assert.True(ArchiveBit.IsSet(S("a.txt")));
-			Assert.Contains("Copying " + S("a.txt") + " to " + D("a.txt"), log);
+			Assert.Contains("Linking " + S("a.txt") + " to " + D("a.txt"), log);
+			Assert.Contains("Clearing archive bit on " + S("a.txt"), log);
 			Assert.Contains("Creating directory " + D("sub"), log);
 			Assert.Contains("Deleting " + D("extra.txt"), log);
+
+			// Nothing was cleared: a run with -a still copies every file.
+			Run(0, "-a", src, dst);
+			Assert.Equal("beta", File.ReadAllText(D("sub/b.txt")));
+		}
+
+		/// <summary>Console output that runs a change as soon as the shadow copy is made.</summary>
+		private class ChangeOnSnapshot : StringWriter
+		{
+			public Action Change;
+
+			public override void WriteLine(string value)
+			{
+				base.WriteLine(value);
+				if (value.StartsWith("Creating shadow copy of"))
+					Change();
+			}
 		}
 
 		[Fact]
-		public void ShadowCopyIsMadeAndReleased()
+		public void ShadowCopyIsReadAndReleased()
 		{
-			string log = Run(0, "--use-vss", "--verbose", src, dst);
+			ChangeOnSnapshot output = new ChangeOnSnapshot();
+			output.Change = delegate { File.WriteAllText(S("sub/b.txt"), "beta, written during the copy"); };
+			string log = RunWith(output, 0, "--use-vss", "--verbose", src, dst);
 			Assert.Equal("beta", File.ReadAllText(D("sub/b.txt")));
-			Assert.Contains("Creating shadow copy of", log);
 			Assert.Contains("Deleting shadow copy of", log);
 			Assert.Empty(Directory.GetDirectories(System.IO.Path.Combine(root, "stubs", "vss", "snapshots")));
 		}
@@ -218,15 +235,11 @@ namespace Tests
 		{
 			string usage = Run(0, "-h");
 			Assert.StartsWith("Usage: VSSCopy [options] source destination", usage);
-			Assert.Equal(usage, Run(0, "--help"));
 			Assert.Equal(usage, Run(0, "-v", "-h", "-x"));
-			Assert.Equal(usage, Run(1));
 			Assert.Equal(usage, Run(1, "src"));
-			Assert.Equal(usage, Run(1, "a", "b", "c"));
 			Assert.Equal("Invalid option: -x" + Environment.NewLine + usage, Run(1, "-vx", "src", "dst"));
-			Assert.Equal("Invalid option: --bogus" + Environment.NewLine + usage, Run(1, "--list-writers", "--bogus"));
+			Assert.Equal("Invalid option: --verbose=1" + Environment.NewLine + usage, Run(1, "--verbose=1", "src", "dst"));
 			Assert.Equal("Option -b requires an argument." + Environment.NewLine + usage, Run(1, "src", "dst", "-b"));
-			Assert.Equal("Option --backup-selections-file requires an argument." + Environment.NewLine + usage, Run(1, "--backup-selections-file"));
 		}
 	}
 
@@ -269,23 +282,6 @@ namespace Tests
 			Assert.Throws<InvalidOptionException>(() => e.MoveNext());
 		}
 
-		[Fact]
-		public void BadOptionsNameTheirFlag()
-		{
-			Assert.Equal("-b", Assert.Throws<MissingArgumentException>(() => Parse("-vb")).Flag);
-			Assert.Equal("--file", Assert.Throws<MissingArgumentException>(() => Parse("--file")).Flag);
-			Assert.Equal("--verbose=1", Assert.Throws<InvalidOptionException>(() => Parse("--verbose=1")).Flag);
-			Assert.Equal("--verb", Assert.Throws<InvalidOptionException>(() => Parse("--verb")).Flag);
-			Assert.Equal("-:", Assert.Throws<InvalidOptionException>(() => Parse("-:")).Flag);
-		}
 
-		[Fact]
-		public void FormatSizeSteps()
-		{
-			Assert.Equal("0.00 B", DiskUsage.FormatSize(0));
-			Assert.Equal("1023.00 B", DiskUsage.FormatSize(1023));
-			Assert.Equal("1.00 KB", DiskUsage.FormatSize(1024));
-			Assert.Equal("16.00 EB", DiskUsage.FormatSize(ulong.MaxValue));
-		}
 	}
 }

@@ -3,7 +3,8 @@
 //   vss/writers.txt    one writer a line: name <TAB> writer id <TAB> instance id <TAB> state
 //   vss/diffareas.txt  one diff area a line: volume <TAB> diff area volume <TAB> used <TAB> allocated <TAB> maximum
 //   vss/snapshots/<id> one folder a snapshot, its file "volume" naming the volume it was taken of
-// A snapshot here is no point-in-time copy: its device root is the live volume root.
+// A snapshot made by CreateSnapshot is a point-in-time copy of the folder asked for (not of the
+// whole volume), under the snapshot's root/ at its path on the volume.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,7 +58,8 @@ namespace WelmeVio.VSSInterop
 		/// <summary>Takes a snapshot of the volume that holds <c>path</c>; disposing it releases it.</summary>
 		public static VssSnapshot CreateSnapshot(string path)
 		{
-			return new VssSnapshot(System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(path)));
+			string full = System.IO.Path.GetFullPath(path);
+			return new VssSnapshot(System.IO.Path.GetPathRoot(full), full);
 		}
 	}
 
@@ -136,12 +138,31 @@ namespace WelmeVio.VSSInterop
 		private string folder;
 		private string volumeName;
 
-		internal VssSnapshot(string volumeName)
+		internal VssSnapshot(string volumeName, string path)
 		{
 			this.volumeName = volumeName;
-			folder = System.IO.Path.Combine(System.IO.Path.Combine(VssFactory.StateFolder, "snapshots"), Guid.NewGuid().ToString());
+			string snapshots = System.IO.Path.Combine(VssFactory.StateFolder, "snapshots");
+			folder = System.IO.Path.Combine(snapshots, Guid.NewGuid().ToString());
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(System.IO.Path.Combine(folder, "volume"), volumeName);
+			CopyTree(path, System.IO.Path.Combine(SnapshotDeviceObject, path.Substring(volumeName.Length)), System.IO.Path.GetFullPath(snapshots));
+		}
+
+		/// <summary>Copies the folder with its files' times, leaving out the snapshots' own folder.</summary>
+		private static void CopyTree(string from, string to, string skip)
+		{
+			Directory.CreateDirectory(to);
+			foreach (string file in Directory.GetFiles(from))
+			{
+				string copy = System.IO.Path.Combine(to, System.IO.Path.GetFileName(file));
+				File.Copy(file, copy);
+				File.SetLastWriteTimeUtc(copy, File.GetLastWriteTimeUtc(file));
+			}
+			foreach (string directory in Directory.GetDirectories(from))
+			{
+				if (directory != skip)
+					CopyTree(directory, System.IO.Path.Combine(to, System.IO.Path.GetFileName(directory)), skip);
+			}
 		}
 
 		public string VolumeName
@@ -152,7 +173,7 @@ namespace WelmeVio.VSSInterop
 		/// <summary>The root that the snapshot's files are read from.</summary>
 		public string SnapshotDeviceObject
 		{
-			get { return volumeName; }
+			get { return System.IO.Path.Combine(folder, "root"); }
 		}
 
 		public void Dispose()
