@@ -271,13 +271,39 @@ namespace Tests
 			second.Mount();
 			Assert.Same(first.MountableVolumes[0], second.MountableVolumes[0]);
 			first.MountableVolumes[0].Mount();
-			Assert.True(File.Exists(first.MountableVolumes[0].ExposedPath + "hello.txt"));
+			string letter = first.MountableVolumes[0].ExposedPath;
+			Assert.True(File.Exists(letter + "hello.txt"));
 
 			first.Unmount();
 			Assert.True(second.IsMounted);
 			second.Unmount();
 			Assert.False(second.IsMounted);
-			second.MountableVolumes[0].Unmount();
+			Assert.False(second.MountableVolumes[0].IsMounted);
+			Assert.False(Directory.Exists(letter));
+		}
+
+		[Fact]
+		public void AnExposureLeftByAnEndedProgramIsReleasedAtTheNextStart()
+		{
+			IVHDMountable left = MountToolConfiguration.CreateVHDMountable(Guid.NewGuid());
+			left.SourcePath = MakeVhd(root, "left.vhd", 0x07);
+			left.Mount();
+			left.MountableVolumes[0].ExposedPath = "K:";
+			left.MountableVolumes[0].Mount();
+
+			// A second program over the same data starts the service, which lets go of the orphan.
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../examples/MountToolExample/bin/Debug/net48/MountToolExample.exe") + "\" \"" + MakeVhd(root, "other.vhd", 0x07) + "\"");
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			using (System.Diagnostics.Process next = System.Diagnostics.Process.Start(start))
+			{
+				string output = next.StandardOutput.ReadToEnd();
+				next.WaitForExit();
+				Assert.Equal(0, next.ExitCode);
+				Assert.Contains("hello.txt", output);
+			}
+			Assert.False(Directory.Exists("K:"));
+			left.Unmount();
 		}
 
 		[Fact]
@@ -291,6 +317,15 @@ namespace Tests
 			IMountableDrive found = second.CurrentMountList.Find(d => d.TaskId == drive.TaskId);
 			Assert.True(found.IsMounted);
 			Assert.Equal(new DriveLetter('Q'), found.MountedDriveLetter);
+
+			// A task that joins the reloaded exposure of the drive's VHD sees its partition.
+			IVHDMountable joining = MountToolConfiguration.CreateVHDMountable(Guid.NewGuid());
+			joining.SourcePath = Path.Combine(root, "kept.vhd");
+			ExposeMountableEventArgs join = new ExposeMountableEventArgs(Guid.NewGuid(), joining);
+			second.RequestExposeMountable(join);
+			Assert.True(((IVHDMountable)join.Mountable).MountableVolumes[0].IsMounted);
+			second.RequestUnexposeMountable(new UnexposeMountableEventArgs(join.TaskId, join.Mountable));
+
 			second.Unmount(found);
 			Assert.False(Directory.Exists("Q:"));
 		}
@@ -302,11 +337,25 @@ namespace Tests
 			linux.MountedDriveLetter = new DriveLetter('R');
 			Assert.Equal("The selected vhd doesn't contain any formatted volumes", Assert.Throws<InvalidVHDException>(() => service.Mount(linux)).Message);
 
-			Directory.CreateDirectory("S:");
+			// A letter that another mount holds is refused, and that mount keeps its letter.
+			IMountableDrive holder = service.GetMountableForSingleVHD(MakeVhd(root, "holder.vhd", 0x07));
+			File.WriteAllText(Path.Combine(root, "holder.vhd.p1", "holder.txt"), "");
+			holder.MountedDriveLetter = new DriveLetter('S');
+			service.Mount(holder);
 			IMountableDrive drive = service.GetMountableForSingleVHD(MakeVhd(root, "taken.vhd", 0x07));
 			drive.MountedDriveLetter = new DriveLetter('S');
 			Assert.StartsWith("Exception -4 for: Mounting", Assert.Throws<InvalidVHDException>(() => service.Mount(drive)).Message);
-			Assert.False(File.Exists("S:/hello.txt"));
+			Assert.True(File.Exists("S:/holder.txt"));
+			service.Unmount(holder);
+
+			// A VHD that the snapshot does not hold fails to mount and leaves the snapshot released
+			// (through a service of its own, as the failed drive stays on the list of the one that mounts it).
+			Guid snapshot = MakeSnapshot(0);
+			IMountableDrive missing = service.GetMountableForSingleVHD(snapshot, @"C:\WindowsImageBackup\PC1\missing.vhd");
+			missing.MountedDriveLetter = new DriveLetter('P');
+			Assert.Throws<InvalidVHDException>(() => MountToolConfiguration.CreateMountToolUIService().Mount(missing));
+			Assert.False(File.Exists(Path.Combine(root, "stubs", "vss", "snapshots", snapshot.ToString(), "exposed")));
+			Assert.DoesNotContain(MountToolConfiguration.CreateMountToolUIService().CurrentMountList, d => d.TaskId == missing.TaskId);
 		}
 
 		[Fact]

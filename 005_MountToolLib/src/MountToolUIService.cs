@@ -23,5 +23,17 @@ namespace MountToolLib
         private MountToolUIService()
         {
         }
+
+        /// <summary>
+        /// Makes the first service built the shared one before it finishes, so what it does while
+        /// being built reaches it rather than building another.
+        /// </summary>
+        internal static void Building(IMountToolUIService service)
+        {
+            if (instance == null)
+            {
+                instance = service;
+            }
+        }
     }
 }

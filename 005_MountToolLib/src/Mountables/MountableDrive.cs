@@ -228,11 +228,16 @@ namespace MountToolLib.Mountables
                 hostMountable = null;
                 OnDataChanged();
             }
-            // hostMountable is non-null here only if a candidate was accepted. Otherwise the last
-            // mount error is rethrown, or FileNotFoundException is thrown when no candidate held
-            // the desired file.
+            // hostMountable is non-null here only if a candidate was accepted. Otherwise the
+            // snapshot is released and the last mount error is rethrown, or FileNotFoundException
+            // is thrown when no candidate held the desired file.
             if (hostMountable == null)
             {
+                if (snapshotMountable != null)
+                {
+                    snapshotMountable.Unmount();
+                    OnDataChanged();
+                }
                 if (mountFail != null)
                 {
                     throw new InvalidVHDException(mountFail.Message, mountFail);

@@ -125,6 +125,9 @@ namespace MountToolLib.Services
 
             LoadSettings();
 
+            // Releasing orphans reports data changes to MountToolUIService.Instance, which is this
+            // service while it is being built as the shared one.
+            MountToolUIService.Building(this);
             this.Init();
         }
 
@@ -449,11 +452,13 @@ namespace MountToolLib.Services
         public void RequestExposeMountable(ExposeMountableEventArgs args)
         {
             mountablesService.ExposeMountable(args);
+            SaveSettings();
         }
 
         public void RequestUnexposeMountable(UnexposeMountableEventArgs args)
         {
             mountablesService.UnexposeMountable(args);
+            SaveSettings();
         }
 
         #endregion

@@ -128,7 +128,8 @@ namespace MountToolLib.Services
                     {
                         // Trimming and re-adding one backslash makes C:\M and C:\M\ both test the
                         // prefix C:\M\, while C:\MX does not match.
-                        return mountable.SourcePath.StartsWith(mountableToUnmount.ExposedPath.TrimEnd(new char[]{'\\'}) + @"\");
+                        // A mountable exposed at no path (a VHD whose partitions are exposed) holds none.
+                        return mountableToUnmount.ExposedPath != null && mountable.SourcePath.StartsWith(mountableToUnmount.ExposedPath.TrimEnd(new char[]{'\\'}) + @"\");
                     }))
                     {
                         try

@@ -111,7 +111,7 @@ namespace MountToolLib.Providers.Mountable
 
 		public void Unmount()
 		{
-			if (!string.IsNullOrEmpty(ExposedPath))
+			if (isMounted && !string.IsNullOrEmpty(ExposedPath))
 			{
 				DriveLetter driveLetter = new DriveLetter(ExposedPath[0]);
 				try

@@ -62,6 +62,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable {
         public static bool IsAPIAvailable() {
             return NesicWrapper.Instance.IsDriverInstalled;
         }
+        [WelmeVio.Settings.Setting]
         private MountablePartitionNesic[] mountableVolumes = new MountablePartitionNesic[0];
 
 	    public NesicMountable() {
@@ -149,6 +150,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable {
 		/// here.
 		/// </summary>
 		public override void Unmount() {
+			// Volumes are released before the disk, as MSAPIMountable does.
+			foreach (IMountable unmountableVolume in mountableVolumes) {
+				try { unmountableVolume.Unmount(); }
+				catch { }
+			}
 			if (!string.IsNullOrEmpty(MountedVhd))
             {
                 DeleteMountableVHD();
