@@ -134,23 +134,54 @@ namespace Tests
 			Assert.Empty(service.GetAvailableBackups(Path.GetFullPath("backups"), SnapshotTypes.HyperV, out notChecked));
 		}
 
+		/// <summary>A differencing disk whose header names its parent by the parent's path on the host.</summary>
+		private static void MakeAvhd(string file, string parentHostPath)
+		{
+			byte[] disk = new byte[2048];
+			foreach (int footer in new[] { 0, 1536 })
+			{
+				System.Text.Encoding.ASCII.GetBytes("conectix").CopyTo(disk, footer);
+				disk[footer + 0x3F] = 4;
+			}
+			System.Text.Encoding.ASCII.GetBytes("cxsparse").CopyTo(disk, 512);
+			System.Text.Encoding.BigEndianUnicode.GetBytes(parentHostPath).CopyTo(disk, 512 + 0x40);
+			File.WriteAllBytes(file, disk);
+		}
+
+		/// <summary>A guest configuration: its id, parent snapshot, creation time and the disk at controller0/drive0.</summary>
+		private static void MakeConfiguration(string file, string id, string parent, string created, string disk)
+		{
+			File.WriteAllText(file, "<configuration><properties><global_id>" + id + "</global_id>" + (parent == null ? "" : "<parent>" + parent + "</parent>")
+				+ "<creation_time>" + created + "</creation_time></properties><controller0><drive0><pathname>" + disk + "</pathname></drive0></controller0></configuration>");
+		}
+
 		[Fact]
-		public void GuestDriveInAHostBackupMounts()
+		public void GuestDriveInAHostBackupMountsItsLatestState()
 		{
 			string set = MakeBackupSet("host", "Backup 2026-12-08 030405");
 			string vms = Path.Combine(set, VolumeId + ".vhd.p1", "VMs");
-			Directory.CreateDirectory(vms);
+			Directory.CreateDirectory(Path.Combine(vms, "Snapshots"));
 			MakeVhd(vms, "g1.vhd", 0x07);
+			// Two snapshots: the first holds the base disk, the second its child; the guest runs on a grandchild.
+			MakeAvhd(Path.Combine(vms, "g1_A.avhd"), @"C:\VMs\g1.vhd");
+			MakeAvhd(Path.Combine(vms, "g1_B.avhd"), @"C:\VMs\g1_A.avhd");
+			MakeConfiguration(Path.Combine(vms, "Snapshots", "s1.xml"), "s1", null, "2026-12-01T10:00:00Z", @"C:\VMs\g1.vhd");
+			MakeConfiguration(Path.Combine(vms, "Snapshots", "s2.xml"), "s2", "s1", "2026-12-03T10:00:00Z", @"C:\VMs\g1_A.avhd");
+			MakeConfiguration(Path.Combine(vms, "g1.xml"), "g1", "s2", "2026-12-05T10:00:00Z", @"C:\VMs\g1_B.avhd");
 			File.WriteAllText(Path.Combine(set, "0001_Writer66841cd4-6ded-4f4b-8f17-fd23f8ddc3de.xml"),
-				"<WRITER_METADATA><COMPONENT componentName=\"{5f3b1f7e-0000-4000-8000-000000000001}\" caption=\"Online\\g1\"><FILELIST path=\"C:\\VMs\" filespec=\"g1.vhd\"/></COMPONENT></WRITER_METADATA>");
+				"<WRITER_METADATA><COMPONENT componentName=\"{5f3b1f7e-0000-4000-8000-000000000001}\" caption=\"Online\\g1\"><FILELIST path=\"C:\\VMs\" filespec=\"g1.vhd\"/>"
+				+ "<FILELIST path=\"C:\\VMs\" filespec=\"g1_A.avhd\"/><FILELIST path=\"C:\\VMs\" filespec=\"g1_B.avhd\"/><FILELIST path=\"C:\\VMs\" filespec=\"g1.xml\"/>"
+				+ "<FILELIST path=\"C:\\VMs\\Snapshots\" filespec=\"s1.xml\"/><FILELIST path=\"C:\\VMs\\Snapshots\" filespec=\"s2.xml\"/></COMPONENT></WRITER_METADATA>");
 
 			int notChecked;
 			IBackupInformation host = service.GetAvailableBackups(Path.GetFullPath("host"), SnapshotTypes.HyperV, out notChecked)[0];
 			IBackupInformation guest = host.AvailableGuests[0];
 			Assert.Equal("g1", guest.OriginalMachineName);
 			IMountableDrive drive = guest.AvailableDrives[0];
+			Assert.Single(guest.AvailableDrives);
 			drive.MountedDriveLetter = new DriveLetter('G');
 			service.Mount(drive);
+			Assert.EndsWith("g1_B.avhd", drive.SourcePath);
 			Assert.Equal("hello", File.ReadAllText("G:/hello.txt"));
 			service.Unmount(drive);
 			Assert.Empty(Directory.GetFileSystemEntries(".", "?:"));
@@ -168,6 +199,34 @@ namespace Tests
 			File.WriteAllText(Path.Combine(folder, "machine"), "PC1");
 			File.WriteAllText(Path.Combine(folder, "attributes"), attributes.ToString());
 			return id;
+		}
+
+		/// <summary>Finds the drive among those with backups, mounts the first one's drive at T: and returns what set.txt there says.</summary>
+		private string MountFirstBackupOn(char letter)
+		{
+			Assert.Contains(new DriveLetter(letter), service.GetLocalDrivesWithSnapshots(true));
+			int notChecked;
+			IMountableDrive drive = service.GetAvailableBackups(new DriveLetter(letter), SnapshotTypes.All, out notChecked)[0].AvailableDrives[0];
+			drive.MountedDriveLetter = new DriveLetter('T');
+			service.Mount(drive);
+			string set = File.ReadAllText("T:/set.txt");
+			service.Unmount(drive);
+			return set;
+		}
+
+		[Fact]
+		public void BackupsOnADriveLetterMount()
+		{
+			MakeBackupSet("H:", "Backup 2026-12-08 030405");
+			Assert.Equal("Backup 2026-12-08 030405", MountFirstBackupOn('H'));
+		}
+
+		[Fact]
+		public void RestorePointOfADriveMountsFromItsSnapshot()
+		{
+			Guid id = MakeSnapshot(0);
+			MakeBackupSet(Path.Combine(root, "stubs", "vss", "snapshots", id.ToString(), "root"), "Backup 2026-12-08 030405");
+			Assert.Equal("Backup 2026-12-08 030405", MountFirstBackupOn('C'));
 		}
 
 		[Fact]

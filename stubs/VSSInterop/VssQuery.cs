@@ -5,6 +5,8 @@
 //   created    its creation time (ISO 8601, UTC)
 //   machine    the machine it was taken on
 //   attributes its VssVolumeSnapshotAttributes (a number); 0 when missing
+//   number     N of its device name \\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy<N>; given when missing
+// The device name is an entry in the working directory linked to root/, as drive letters are.
 // Exposing it at a folder links that folder to root/.
 using System;
 using System.Collections.Generic;
@@ -48,6 +50,7 @@ namespace WelmeVio.VSSInterop
 
 	internal class VssSnapshotProperties : IVssSnapshotProperties
 	{
+		private const string DevicePrefix = @"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy";
 		private Guid id;
 		private string folder;
 
@@ -64,7 +67,34 @@ namespace WelmeVio.VSSInterop
 		}
 
 		public Guid SnapshotId { get { return id; } }
-		public string SnapshotDeviceObject { get { return Path.Combine(folder, "root"); } }
+		public string SnapshotDeviceObject
+		{
+			get
+			{
+				string name = DevicePrefix + Number();
+				string root = Path.GetFullPath(Path.Combine(folder, "root"));
+				if (Volume.LinkTarget(name) != root)
+				{
+					Volume.Unassign(name);
+					Volume.Assign(root, name);
+				}
+				return name;
+			}
+		}
+
+		/// <summary>The snapshot's N, the next after the highest given when it has none.</summary>
+		private int Number()
+		{
+			string file = Path.Combine(folder, "number");
+			if (!File.Exists(file))
+			{
+				int highest = 0;
+				foreach (string other in Directory.GetFiles(Path.GetDirectoryName(folder), "number", SearchOption.AllDirectories))
+					highest = Math.Max(highest, int.Parse(File.ReadAllText(other).Trim()));
+				File.WriteAllText(file, (highest + 1).ToString());
+			}
+			return int.Parse(File.ReadAllText(file).Trim());
+		}
 		public string OriginalVolumeName { get { return Read("volume"); } }
 		public string OriginatingMachine { get { return Read("machine"); } }
 		public DateTime CreationTimestamp { get { return DateTime.Parse(Read("created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal); } }

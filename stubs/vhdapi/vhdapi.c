@@ -8,7 +8,9 @@
  * partition table is read; a differencing VHD made by CreateDisk names its parent in its
  * dynamic disk header. "Mounting" partition N of an image at drive number D makes the entry
  * "<'A'+D>:" in the working directory a symbolic link to the folder "<image>.p<N>" beside the
- * base image, which holds that partition's files. Strings are UTF-16; '\' is read as '/'.
+ * base image, which holds that partition's files. A parent that is not at the path the child
+ * names is looked for, as a relative locator finds it, by its file name beside the child.
+ * Strings are UTF-16; '\' is read as '/'.
  * Error codes are the driver's: -3 bad VHD, -4 bad drive letter (or nothing mounted there),
  * -8 bad partition table, -9 no such partition, -10 unsupported VHD type, -11 cannot read,
  * -12 cannot write, -18 parent not found.
@@ -122,7 +124,17 @@ static int resolve(const char *image, char *base)
 			return -3;
 		}
 		fclose(f);
-		to_utf8((const uint16_t *)(header + 0x40), 256, 1, path, sizeof path);
+		char parent[PATH_MAX];
+		to_utf8((const uint16_t *)(header + 0x40), 256, 1, parent, sizeof parent);
+		if (access(parent, R_OK) != 0) {
+			/* As a relative locator does: the parent's file name beside the child. */
+			const char *dir = strrchr(path, '/'), *name = strrchr(parent, '/');
+			char beside[PATH_MAX];
+			snprintf(beside, sizeof beside, "%.*s%s", dir ? (int)(dir - path + 1) : 0, path, name ? name + 1 : parent);
+			if (access(beside, R_OK) == 0)
+				snprintf(parent, sizeof parent, "%s", beside);
+		}
+		snprintf(path, sizeof path, "%s", parent);
 	}
 	return -3;
 }

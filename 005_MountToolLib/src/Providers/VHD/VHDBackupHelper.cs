@@ -22,9 +22,10 @@ namespace MountToolLib.Providers.VHD
             return relative.Replace('\\', System.IO.Path.DirectorySeparatorChar);
         }
 
+        /// <summary>A base disk (.vhd); a snapshot's differencing disk (.avhd) is not one.</summary>
         public static bool IsVhd(string path)
         {
-            return path != null && (path.EndsWith(".vhd", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".avhd", StringComparison.OrdinalIgnoreCase));
+            return path != null && path.EndsWith(".vhd", StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool DirectoryExists(string path)
@@ -68,7 +69,9 @@ namespace MountToolLib.Providers.VHD
                 return null;
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
-            document.Load(file);
+            // Read through a stream: Mono takes a string as a URI, and "H:\..." is no URI.
+            using (FileStream stream = File.OpenRead(file))
+                document.Load(stream);
             return document;
         }
 
