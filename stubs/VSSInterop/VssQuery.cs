@@ -89,8 +89,12 @@ namespace WelmeVio.VSSInterop
 			if (!File.Exists(file))
 			{
 				int highest = 0;
-				foreach (string other in Directory.GetFiles(Path.GetDirectoryName(folder), "number", SearchOption.AllDirectories))
-					highest = Math.Max(highest, int.Parse(File.ReadAllText(other).Trim()));
+				foreach (string other in Directory.GetDirectories(Path.GetDirectoryName(folder)))
+				{
+					string number = Path.Combine(other, "number");
+					if (File.Exists(number))
+						highest = Math.Max(highest, int.Parse(File.ReadAllText(number).Trim()));
+				}
 				File.WriteAllText(file, (highest + 1).ToString());
 			}
 			return int.Parse(File.ReadAllText(file).Trim());
