@@ -44,7 +44,7 @@ namespace WelmeVio.Compress
 
 		public TapeAPI(string deviceName)
 		{
-			folder = Path.Combine(Path.Combine(StandInState.Folder, "tapes"), TapeInDrive(deviceName.TrimStart('\\', '.')));
+			folder = Path.Combine(Path.Combine(StandInState.Folder, "tapes"), TapeInDrive(deviceName));
 			Directory.CreateDirectory(folder);
 			string file = Path.Combine(folder, "position");
 			position = File.Exists(file) ? ulong.Parse(File.ReadAllText(file)) : 0;
