@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using MountToolLib;
 using MountToolLib.Providers;
+using MountToolLib.Providers.GuestSnapshot;
 using MountToolLib.Providers.Mountable;
 using MountToolLib.Providers.VSS;
 using MountToolLib.Providers.VHD;
@@ -171,7 +173,8 @@ namespace Tests
 			File.WriteAllText(Path.Combine(set, "0001_Writer66841cd4-6ded-4f4b-8f17-fd23f8ddc3de.xml"),
 				"<WRITER_METADATA><COMPONENT componentName=\"{5f3b1f7e-0000-4000-8000-000000000001}\" caption=\"Online\\g1\"><FILELIST path=\"C:\\VMs\" filespec=\"g1.vhd\"/>"
 				+ "<FILELIST path=\"C:\\VMs\" filespec=\"g1_A.avhd\"/><FILELIST path=\"C:\\VMs\" filespec=\"g1_B.avhd\"/><FILELIST path=\"C:\\VMs\" filespec=\"g1.xml\"/>"
-				+ "<FILELIST path=\"C:\\VMs\\Snapshots\" filespec=\"s1.xml\"/><FILELIST path=\"C:\\VMs\\Snapshots\" filespec=\"s2.xml\"/></COMPONENT></WRITER_METADATA>");
+				+ "<FILELIST path=\"C:\\VMs\\Snapshots\" filespec=\"s1.xml\"/><FILELIST path=\"C:\\VMs\\Snapshots\" filespec=\"s2.xml\"/></COMPONENT>"
+				+ "<COMPONENT componentName=\"{5f3b1f7e-0000-4000-8000-000000000002}\" caption=\"Online\\g2\"><FILELIST path=\"D:\\VMs\" filespec=\"g2.vhd\"/></COMPONENT></WRITER_METADATA>");
 
 			int notChecked;
 			IBackupInformation host = service.GetAvailableBackups(Path.GetFullPath("host"), SnapshotTypes.HyperV, out notChecked)[0];
@@ -186,6 +189,42 @@ namespace Tests
 			service.Unmount(drive);
 			Assert.Empty(Directory.GetFileSystemEntries(".", "?:"));
 			Assert.Empty(service.GetAvailableBackups(Path.GetFullPath("host"), SnapshotTypes.NonHyperV, out notChecked));
+
+			// A guest backup crosses to the service serialized.
+			BinaryFormatter formatter = new BinaryFormatter();
+			formatter.Serialize(new MemoryStream(), guest);
+
+			// The second guest's disk lies on D:, which the host backup does not hold.
+			IMountableDrive lost = host.AvailableGuests[1].AvailableDrives[0];
+			lost.MountedDriveLetter = new DriveLetter('L');
+			Assert.Throws<FileNotFoundException>(() => service.Mount(lost));
+			service.Unmount(lost);
+		}
+
+		private static SnapshotBackupInformation Snapshot(string id, string parent, int hour, GuestSnapshotDriveInfo drive)
+		{
+			SnapshotBackupInformation snapshot = new SnapshotBackupInformation();
+			snapshot.MachineGUID = id;
+			snapshot.ParentID = parent;
+			snapshot.TimeStampTicks = new DateTime(2026, 12, 1, hour, 0, 0).Ticks;
+			snapshot.Add(drive);
+			return snapshot;
+		}
+
+		[Fact]
+		public void SnapshotTreeRebuiltAfterAnAdditionLinksEachChildOnce()
+		{
+			DriveDeviceInfo device = new DriveDeviceInfo("controller0", 0);
+			GuestSnapshotDriveInfo baseDisk = new GuestSnapshotDriveInfo(@"C:\VMs\g1.vhd", device);
+			GuestSnapshotInformation information = new GuestSnapshotInformation();
+			information.AddSnapshot(Snapshot("s1", null, 1, baseDisk));
+			information.AddSnapshot(Snapshot("s2", "s1", 2, new GuestSnapshotDriveInfo(@"C:\VMs\g1_A.avhd", device)));
+			Assert.Equal(@"C:\VMs\g1_A.avhd", information.GetLatestForDrive(@"C:\VMs\g1.vhd").LogicalPath);
+
+			information.AddSnapshot(Snapshot("s3", "s1", 3, new GuestSnapshotDriveInfo(@"C:\VMs\g1_B.avhd", device)));
+			Assert.Equal(@"C:\VMs\g1_B.avhd", information.GetLatestForDrive(@"C:\VMs\g1.vhd").LogicalPath);
+			Assert.Equal(2, baseDisk.SnapshotChildren.Length);
+			new BinaryFormatter().Serialize(new MemoryStream(), information);
 		}
 
 		/// <summary>A VSS snapshot of C: made in the stand-in's state folder, holding a backup.</summary>
@@ -219,6 +258,14 @@ namespace Tests
 		{
 			MakeBackupSet("H:", "Backup 2026-12-08 030405");
 			Assert.Equal("Backup 2026-12-08 030405", MountFirstBackupOn('H'));
+
+			// A service restored from its serialized form lists them too.
+			BinaryFormatter formatter = new BinaryFormatter();
+			MemoryStream stream = new MemoryStream();
+			formatter.Serialize(stream, MountToolConfiguration.CreateMountToolUIService());
+			stream.Position = 0;
+			int notChecked;
+			Assert.Single(((IMountToolUIService)formatter.Deserialize(stream)).GetAvailableBackups(new DriveLetter('H'), SnapshotTypes.All, out notChecked));
 		}
 
 		[Fact]
@@ -269,6 +316,9 @@ namespace Tests
 			Assert.Equal(exposed + @"\WindowsImageBackup\x.vhd", snapshot.TranslatePath(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy12\WindowsImageBackup\x.vhd"));
 			Assert.Equal(exposed + @"\data\y.vhd", snapshot.TranslatePath(@"D:\data\y.vhd"));
 			Assert.Equal("WindowsImageBackup", snapshot.GetRelativePathFromSnapshotRoot(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy12\WindowsImageBackup"));
+			Assert.Equal(exposed + @"\", snapshot.TranslatePath(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy12"));
+			Assert.Equal(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy123\x.vhd", snapshot.TranslatePath(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy123\x.vhd"));
+			Assert.Equal(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy1", snapshot.TranslatePath(@"\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopy1"));
 			snapshot.Unmount();
 
 			ISnapshotMountable accessible = MountToolConfiguration.CreateSnapshotMountable(Guid.NewGuid(), new ShadowCopy { VssSnapshotGuid = MakeSnapshot(4) });

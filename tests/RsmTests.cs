@@ -105,7 +105,7 @@ namespace Tests
 		{
 			Assert.Equal(4312, Assert.Throws<RSMNoSuchTapeDriveException>(() => new TapeDrive(Slot1)).ErrorCode);
 			new TapeDrive(Drive).Dismount();
-			Assert.Throws<RSMException>(() => new TapeDrive(Drive).Eject());
+			Assert.Equal(-3, new TapeDrive(Drive).Eject());
 			Assert.False(new TapeDrive(Drive).WriteMTFHeader("Tuesday", "weekly"));
 			Assert.Equal(5023, new TapeDrive(Drive).Dismount());
 			Assert.Contains("Dismount failed: ", Log);
@@ -181,6 +181,9 @@ namespace Tests
 			RsmModel.Update(delegate(RsmModel model) { model.Objects.Remove(model.Find(FreeLto, "Pool")); return 0; });
 			Assert.False(new MediaPoolNavigator(Id(10)).NavigateToParallelFree());
 			Assert.Equal(1, new Tape(Tuesday).Free(600));
+			// Preparing the tape stops at the failed free, leaving it in the drive.
+			Assert.Equal(1, new TapeDrive(Drive).PrepareTape());
+			Assert.Equal(Drive, Stored(Tuesday).Location);
 		}
 
 		[Fact]

@@ -53,8 +53,9 @@ namespace BackupAssistManualLauncher
                 if (args.Length > 1)
                 {
                     // Only the first two lowercased characters are compared, so "/U",
-                    // "-unscheduled" and "Unscheduled" all select an unscheduled run.
-                    string noSchedulingArgument = args[1].ToLower().Substring(0, 2);
+                    // "-unscheduled" and "Unscheduled" all select an unscheduled run; a shorter
+                    // argument selects none.
+                    string noSchedulingArgument = args[1].ToLower().PadRight(2).Substring(0, 2);
                     if (noSchedulingArgument == "/u" || noSchedulingArgument == "-u" || noSchedulingArgument == "un")
                     {
                         isNormalOperation = false;

@@ -838,11 +838,13 @@ namespace UpgraderV3
 
 			selections.SystemSelections.SystemState = v3job.Options.SystemState;
 
+			FileStream fs = null;
 			try
 			{
 				// The selection file is read as UTF-16 (Encoding.Unicode). Any exception stops
 				// reading. Selections added before it are kept, and the user sees one message.
-				FileStream fs = new FileStream(v3job.Options.SelectionFile, FileMode.Open, FileAccess.Read);
+				// The file is closed either way.
+				fs = new FileStream(v3job.Options.SelectionFile, FileMode.Open, FileAccess.Read);
 				StreamReader sr = new StreamReader(fs, System.Text.Encoding.Unicode);
 
 				string line;
@@ -897,6 +899,11 @@ namespace UpgraderV3
 			catch (Exception exception)
 			{
 				MessageBox.Show(lsAnErrorOccurredWhileImportingFileSelectionsSomeO + exception.Message);
+			}
+			finally
+			{
+				if (fs != null)
+					fs.Close();
 			}
 		}
 

@@ -654,7 +654,14 @@ namespace WelmeVio.RSM
 			Guid tape = new Guid();
 			//first get the tape inside the drive!
 			int ret = -2;
-			tape = GetPhysicalMediaByDrive(driveGuid);
+			try {
+				tape = GetPhysicalMediaByDrive(driveGuid);
+			} catch (Exceptions.RSMException ex) {
+				// An empty drive throws ERROR_OBJECT_NOT_FOUND, which leaves tape empty.
+				if (ex.ErrorCode != (int)APIErrors.ERROR_OBJECT_NOT_FOUND) {
+					throw;
+				}
+			}
 			if (tape == Guid.Empty) {
 				LogError(ErrorLevel.Alert, LogCategory.WarningNoTapeFoundInDriveToEject, string.Format(NoTapeFoundToEject, driveGuid.ToString()));
 				return -3;
@@ -675,12 +682,13 @@ namespace WelmeVio.RSM
 
 			bool ret = false;
 			try {
-				Process p = new Process();
-				p.EnableRaisingEvents = false;
-				p.StartInfo.FileName = "RSM";
-				//don't add a t after the /p or it will move the media to the assigned pool
-				p.StartInfo.Arguments = "Eject /pf\"" + (tapeName ?? "").Replace("\"", "") + "\"";
-				ret = p.Start();
+				using (Process p = new Process()) {
+					p.EnableRaisingEvents = false;
+					p.StartInfo.FileName = "RSM";
+					//don't add a t after the /p or it will move the media to the assigned pool
+					p.StartInfo.Arguments = "Eject /pf\"" + (tapeName ?? "").Replace("\"", "") + "\"";
+					ret = p.Start();
+				}
 			} catch (Exception ex) {
 				NTMSErrorHandler.ExceptionHandler(CFunction.Eject, ex);
 			}

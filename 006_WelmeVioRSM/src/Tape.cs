@@ -113,7 +113,7 @@ namespace WelmeVio.RSM
     /// </summary>
     internal Tape(Guid tapeGuid, RSMWrapper suppliedSession)
     {
-      this.mySession = new RSMWrapper(true);
+      this.mySession = suppliedSession;
 
       if (tapeGuid == Guid.Empty)
       {
@@ -271,7 +271,7 @@ namespace WelmeVio.RSM
       }
       else
       {
-        LogEvent(EventLevel.Information, string.Format(LogicalMediaFoundText, this, this.Name));
+        LogEvent(EventLevel.Information, string.Format(LogicalMediaFoundText, this.Name));
       }
 
       return (Guid[])guidList.ToArray(typeof(Guid));
@@ -291,8 +291,7 @@ namespace WelmeVio.RSM
     {
       Guid[] guidPartitions = mySession.GetGuids(guid, NtmsObjectsTypes.NTMS_PARTITION);
 
-      // Both checks only log. Neither stops execution, which goes on to read the first element of
-      // the array.
+      // Both checks only log. With no partition, Guid.Empty is returned; otherwise the first.
       if (guidPartitions.Length <= 0)
       {
         LogError(ErrorLevel.Medium, LogCategory.ErrorCantFindPartition, string.Format(CantFindPartitionText, this.Name));
@@ -303,7 +302,7 @@ namespace WelmeVio.RSM
         LogError(ErrorLevel.Medium, LogCategory.ErrorMultiplePartitions, string.Format(MultiplePartitionText, this.Name));
       }
 
-      return guidPartitions[0];
+      return guidPartitions.Length > 0 ? guidPartitions[0] : Guid.Empty;
     }//end GetPartition()
 
 

@@ -537,10 +537,11 @@ namespace WelmeVio.RSM
 
       LogEvent(EventLevel.Information, AttemptingPrepareTapeText);
 
-      // Only Eject's code is returned. Inventory's code is just logged here, and Free's code is
-      // overwritten.
+      // A failed inventory or free ends here with its code; otherwise Eject's code is returned.
       returnCode = Inventory();
       LogDebug(string.Format(InventoryResultText, returnCode.ToString()));
+      if (returnCode != NtmsApiErrors.NTMS_SUCCESS)
+        return returnCode;
       // This extra wait comes after the one Inventory already performs.
       WaitForCompletion(INVENTORY_WAIT_TIME);
       LogDebug(SucceededText);
@@ -551,6 +552,8 @@ namespace WelmeVio.RSM
       // When Free moves the tape, it blocks at least 10 s plus up to 100 s.
       returnCode = tape.Free(100000);
       tape.WaitForCompletion();
+      if (returnCode != NtmsApiErrors.NTMS_SUCCESS)
+        return returnCode;
       returnCode = tape.Eject();
       tape.WaitForCompletion();
 

@@ -138,7 +138,8 @@ namespace MountToolLib.Mountables
         /// <summary>
         /// Returns the host file's path inside its mounted host volume, mounting that volume first
         /// if needed. The first tracked drive whose original drive hosted the file is reused. Null
-        /// or empty input gives null.
+        /// or empty input gives null; a file on none of the host volumes throws
+        /// FileNotFoundException.
         /// </summary>
         public string GetMountedPathForHostFile(string hostFilePath, out string mountRootPath)
         {
@@ -167,6 +168,11 @@ namespace MountToolLib.Mountables
                 //This is not mounted as an MountableDrive - we therefore make this the first option:
                 EventLog.AlternateLog("GuestMountableDrive", "...not found - create new mountable");
                 hostMountable = GetHostMountableForHostedFile(hostFilePath);
+                if (hostMountable == null)
+                {
+                    // No host volume of the backup holds the file.
+                    throw new FileNotFoundException(MountableDrive.lsExFileNotFound, hostFilePath);
+                }
                 // The new drive is tracked before it is mounted, so PerformUnmount also visits it
                 // if the mount fails.
                 mountedHostDrives.Add(hostMountable);

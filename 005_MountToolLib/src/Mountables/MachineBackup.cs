@@ -13,6 +13,7 @@ namespace MountToolLib.Mountables
     /// One machine's backup at one point in time, with its drives and guest backups. The arrays are
     /// stored as passed.
     /// </summary>
+    [Serializable]
     public class MachineBackup : IBackupInformation
     {
         private string originalMachine;

@@ -21,7 +21,7 @@ namespace MountToolLib.Mountables
     public class MountableDrive : BaseMountableDrive, IMountable
     {
         [LocalizedSetting] 
-        private static string lsExFileNotFound = "One or more of the required guest files is not available in the backup.";
+        internal static string lsExFileNotFound = "One or more of the required guest files is not available in the backup.";
                         
         [Setting] 
         protected DriveVolumeInfo originalVolumeInfo;

@@ -132,11 +132,13 @@ namespace MountToolLib.Services
         }
 
         /// <summary>
-        /// This path does not call RefreshVSSInfo. Init runs later, from OnDeserialization.
+        /// Init runs later, from OnDeserialization.
         /// </summary>
         public MountToolUIServiceUsingSystemBackupInformation(SerializationInfo info, StreamingContext context)
             : base(info, context)
-        { }
+        {
+            RefreshVSSInfo();
+        }
 
         public override void OnDeserialization(object sender)
         {

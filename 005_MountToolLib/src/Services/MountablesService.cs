@@ -75,6 +75,8 @@ namespace MountToolLib.Services
         /// </summary>
         public bool CheckClients(List<Guid> remainingClients)
         {
+            // A service restored with this one may check before this one's OnDeserialization ran.
+            Init();
             List<ExposedMountable> results = new List<ExposedMountable>();
 
             foreach (ExposedMountable em in exposedMountableDict.Values)

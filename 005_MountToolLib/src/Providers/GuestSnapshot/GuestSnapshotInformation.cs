@@ -200,6 +200,7 @@ namespace MountToolLib.Providers.GuestSnapshot
 	/// One guest snapshot. Parent and children are filled in only by
 	/// GuestSnapshotInformation.BuildTree.
 	/// </summary>
+	[Serializable]
 	public class GuestSnapshotNode
 	{
 		 public GuestSnapshotNode[] ChildNodes { get { return childNodes.ToArray(); } }
@@ -250,7 +251,8 @@ namespace MountToolLib.Providers.GuestSnapshot
 
 		public void AddChildNode(GuestSnapshotNode Child)
 		{
-			childNodes.Add(Child);
+			// A rebuilt tree links the same child again, so each is kept once.
+			if (!childNodes.Contains(Child)) childNodes.Add(Child);
 		}
 
 		public void SetParentNode(GuestSnapshotNode Parent)

@@ -124,9 +124,13 @@ namespace MountToolLib.Providers.Mountable
             }
 
             // Compares without case and without trailing backslashes; a different volume at the
-            // path triggers Unmount, and a match leaves isMounted as it is.
+            // path means this one is not mounted there, and that volume is left where it is. A
+            // match leaves isMounted as it is.
             if (guid.TrimEnd(new char[] { '\\' }).ToLower() != VolumeID.TrimEnd(new char[] { '\\' }).ToLower())
-                Unmount();
+            {
+                isMounted = false;
+                OnDataChanged();
+            }
         }
 
         public static int SafeAssign(string volumeID, string exposedPath)

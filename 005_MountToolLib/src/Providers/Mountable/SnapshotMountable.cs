@@ -249,9 +249,11 @@ namespace MountToolLib.Providers.Mountable
 
 			if (!string.IsNullOrEmpty(this.tempExposedPath))
 			{
-				// A non-recursive delete removes only an empty directory. Errors are ignored.
+				// A non-recursive delete removes only an empty directory. Errors are ignored. The
+				// next mount makes a new one.
 				try { System.IO.Directory.Delete(this.tempExposedPath); }
 				catch { }
+				this.tempExposedPath = null;
 			}
 
 			this.isMounted = false;
@@ -304,14 +306,15 @@ namespace MountToolLib.Providers.Mountable
 				return this.ExposedPath.TrimEnd('\\') + @"\" + mappedPath.PathWithoutVolumeRoot.LogicalPath;
 			}
 
-			if (fromPath.TrimEnd('\\').Substring(0, this.snapshotRoot.Length) != this.snapshotRoot)
+			if (!fromPath.StartsWith(this.snapshotRoot, StringComparison.Ordinal)
+				|| (fromPath.Length > this.snapshotRoot.Length && char.IsDigit(fromPath, this.snapshotRoot.Length)))
 			{
-				// the supplied path must match this snapshot - otherwise, it's not ours and we dont know how to translate it
+				// the supplied path must match this snapshot (a longer copy number is another snapshot) - otherwise, it's not ours and we dont know how to translate it
 				return fromPath;
 			}
 
-			// strip off the base path of this snapshot and replace it with the exposed path
-			return this.ExposedPath.TrimEnd('\\') + @"\" + fromPath.Substring(this.snapshotRoot.Length + 1);
+			// strip off the base path of this snapshot and its separator, and replace it with the exposed path
+			return this.ExposedPath.TrimEnd('\\') + @"\" + fromPath.Substring(Math.Min(fromPath.Length, this.snapshotRoot.Length + 1));
 		}
 
 		/// <summary>

@@ -110,7 +110,7 @@ namespace MountToolLib.Providers.VHD
                 }
             );
 
-            return driveInfo.LogicalPath;
+            return driveInfo == null ? null : driveInfo.LogicalPath;
         }
 
         public bool DataIsComplete

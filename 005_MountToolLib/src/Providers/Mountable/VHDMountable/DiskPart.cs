@@ -9,7 +9,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 	{
 		/// <summary>
 		/// Runs a diskpart script and reports whether a status line reads Online. It waits at most
-		/// 15 s, and output without such a line gives false.
+		/// 15 s, then ends diskpart, and output without such a line gives false.
 		/// </summary>
 		public static bool IsDiskOnline(int diskIndex)
 		{
@@ -26,15 +26,19 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 
-			System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
-			p.WaitForExit(15 * 1000);
-			string line;
-			while (true)
+			using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
 			{
-				line = p.StandardOutput.ReadLine();
-				if (line == null) return false;
-				// Any line containing both words counts.
-				if (line.Contains("Status") && line.Contains("Online")) return true;
+				if (!p.WaitForExit(15 * 1000))
+					p.Kill();
+				File.Delete(tempFileName);
+				string line;
+				while (true)
+				{
+					line = p.StandardOutput.ReadLine();
+					if (line == null) return false;
+					// Any line containing both words counts.
+					if (line.Contains("Status") && line.Contains("Online")) return true;
+				}
 			}
 		}
 
@@ -56,8 +60,11 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 
-			System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
-			p.WaitForExit(15 * 1000);
+			using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+			{
+				p.WaitForExit(15 * 1000);
+			}
+			File.Delete(tempFileName);
 		}
 	}
 }

@@ -734,7 +734,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
 					if (returnCode != 0)
 					{
-						string.Format("Failed to merge. Error#{0} - {1}", returnCode, outputJobStatus);
+						EventLog.AlternateLog("MSAPI", string.Format("Failed to merge. Error#{0} - {1}", returnCode, outputJobStatus));
 						throw new MSAPIException("Failed to merge", returnCode, outputJobStatus);
 					}
 				}

@@ -171,16 +171,13 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
         }
 
         /// <summary>
-        /// Produces a string of the form \\?\Volume{...}\ from the driver's GUID fields, each
-        /// written with its own ToString.
+        /// Produces a string of the form \\?\Volume{...}\ from the driver's GUID fields, in the
+        /// hexadecimal form that volume names use.
         /// </summary>
         private static string VHDManagerGUID2string(Nesic.GUID guid)
         {
             return @"\\?\Volume{" +
-                guid.Data1.ToString() + "-" +
-                guid.Data2.ToString() + "-" +
-                guid.Data3.ToString() + "-" +
-                guid.Data4.ToString() + "}\\";
+                new Guid((int)guid.Data1, (short)guid.Data2, (short)guid.Data3, BitConverter.GetBytes(guid.Data4)).ToString() + "}\\";
         }
         
 
