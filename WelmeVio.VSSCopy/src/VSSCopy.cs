@@ -173,11 +173,8 @@ namespace WelmeVio.VSSCopy {
 			// short option string.
 			string[] longopts = new string[] { "--use-archive-bit", "--backup-selections-file=", "--clear-archive-bit", "--delete-files", "--always-copy", "--hard-link", "--dry-run", "--use-vss", "--verbose", "--list-writers", "--list-shadow-storage", "--help" };
 			WelmeVio.GetOpt.GetOpt getopt = new WelmeVio.GetOpt.GetOpt(args, "ab:cdflnsvh", longopts);
-			Opt opt;
 			
-			foreach (Opt opt0 in getopt) {
-				
-				opt = opt0;
+			foreach (Opt opt in getopt) {
 				
 				switch (opt.Flag) {
 					
