@@ -40,7 +40,7 @@ namespace WelmeVio.Stubs.Service
 
 		public static void Main(string[] args)
 		{
-			string executor = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_BAExecutorWinApp/bin/Debug/net48/BAExecutor.exe");
+			string executor = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../BAExecutorWinApp/bin/Debug/net48/BAExecutor.exe");
 			BACommandDaemon jobs = Host();
 			Console.WriteLine("Service listening on ipc://{0}", new IpcConnectionSpecification().PortName);
 
