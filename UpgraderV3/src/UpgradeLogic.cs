@@ -356,7 +356,7 @@ namespace UpgraderV3
 			{
 				server.Enabled = true;
 				server.ServerName = v3.Email.ServerName;
-				server.ServerPort = (int)v3.Email.ServerPort;
+				server.ServerPort = v3.Email.ServerPort;
 				// The user name and password carry over only when v3 used authentication;
 				// otherwise they are cleared.
 				server.Username = (v3.Email.ServerAuthentication ? v3.Email.Username : string.Empty);
@@ -464,10 +464,9 @@ namespace UpgraderV3
 			activity.Start();
 
 			BA.GlobalSelections.NetSend.NetSendList list = BA.GlobalSelections.NetSend.NetSendList.Instance;
-			string maybe_phrase = v3.General.Broadcast;
 			// Segments are neither trimmed nor filtered. Each one becomes an address, and its key
 			// joins the net send recipients used by job reminders.
-			foreach (string addr_string in maybe_phrase.Split(';'))
+			foreach (string addr_string in v3.General.Broadcast.Split(';'))
 			{
 				BA.GlobalSelections.NetSend.BANetSendAddress netsend = new BA.GlobalSelections.NetSend.BANetSendAddress(addr_string);
 				list.Add(netsend);
@@ -482,10 +481,9 @@ namespace UpgraderV3
 		{
 			activity.Start();
 
-			string mapped_drives = v3.Service.MappedDrives;
 			// Fields are separated by either control character and read in groups of four: letter,
 			// UNC path, user name, password.
-			string[] drives = mapped_drives.Split((char)0x01, (char)0x02);
+			string[] drives = v3.Service.MappedDrives.Split((char)0x01, (char)0x02);
 
 			// Integer division drops an incomplete trailing group. For example, 9 fields give 2
 			// drives.
@@ -519,10 +517,9 @@ namespace UpgraderV3
 			activity.Start();
 
 			BA.GlobalSelections.Printer.GlobalPrinterList list = BA.GlobalSelections.Printer.GlobalPrinterList.Instance;
-			string maybe_phrase = v3.General.Printers;
 			// Printer entries are separated by the 0x01 control character. Each one is added to
 			// the global list, and its key to the report recipients.
-			foreach (string printer_string in maybe_phrase.Split((char)0x01))
+			foreach (string printer_string in v3.General.Printers.Split((char)0x01))
 			{
 				BA.GlobalSelections.Printer.BAPrinterAddress printer = new BA.GlobalSelections.Printer.BAPrinterAddress(printer_string);
 				list.Add(printer);
@@ -968,20 +965,20 @@ namespace UpgraderV3
 			BA.BackupSelections.SQLServerSelections sqlRootSelection = sqlSelections.SQLSelections;
 			foreach (WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.BackupJobSQLJob sqlJob in v3job.SQL.Jobs)
 			{
-				BA.BackupSelections.SQLServerSelection push = new BA.BackupSelections.MSSQLServerSelection();
+				BA.BackupSelections.SQLServerSelection serverSelection = new BA.BackupSelections.MSSQLServerSelection();
 
 				// SQL authentication is always used with the v3 credentials; integrated
 				// authentication is not.
-				push.UseIntegratedAuthentication = false;
-				push.UserName = sqlJob.UserName;
-				push.Password = sqlJob.Password;
-				push.InstanceName = sqlJob.ServerName;
-				push.IsAllDatabases = false;
+				serverSelection.UseIntegratedAuthentication = false;
+				serverSelection.UserName = sqlJob.UserName;
+				serverSelection.Password = sqlJob.Password;
+				serverSelection.InstanceName = sqlJob.ServerName;
+				serverSelection.IsAllDatabases = false;
 				// Database names are separated by ';'. IsAllDatabases is off, so only the listed
 				// databases are included.
-				push.IncludeDatabases = sqlJob.Databases.Split(';');
+				serverSelection.IncludeDatabases = sqlJob.Databases.Split(';');
 
-				sqlRootSelection.AddSelection(push);
+				sqlRootSelection.AddSelection(serverSelection);
 			}
 		}
 
@@ -1137,7 +1134,7 @@ namespace UpgraderV3
 				{
 					case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterDays:
 						dvd.LocalCache.Type = BA.BackupDestinations.BackupCacheType.DateRange;
-						dvd.LocalCache.NumberOfDaysToKeep = (int)v3job.Options.DVD.FileDirectoryDeleteAge;
+						dvd.LocalCache.NumberOfDaysToKeep = v3job.Options.DVD.FileDirectoryDeleteAge;
 						break;
 					case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 						dvd.LocalCache.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
@@ -1146,8 +1143,8 @@ namespace UpgraderV3
 					case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterSpaceAvailable:
 						dvd.LocalCache.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;
 						// The v3 minimum free space is scaled by 1,048,576. For example, 500 gives
-						// 524,288,000. The cast to long is applied after the multiplication.
-						dvd.LocalCache.SpaceLeftOnDisk = (long)(1024 * 1024 * v3job.Options.DVD.FileDirectoryDeleteMinimumSpace);
+						// 524,288,000.
+						dvd.LocalCache.SpaceLeftOnDisk = 1024 * 1024 * v3job.Options.DVD.FileDirectoryDeleteMinimumSpace;
 						break;
 				}
 			}
@@ -1162,7 +1159,6 @@ namespace UpgraderV3
 				schedule = destinationScheme.Schedule;
 
 				schedule.BackupTime = v3job.BackupTime.TimeOfDay;
-				schedule = destinationScheme.Schedule;
 				// The index 0 entry is Sunday and the index 6 entry is Saturday. Monday to Friday
 				// are always on; only the weekend days follow v3.
 				schedule.BackupDays = new bool[] { 
@@ -1289,7 +1285,7 @@ namespace UpgraderV3
 								{
 									case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterDays:
 										nascache.Type = BA.BackupDestinations.BackupCacheType.DateRange;
-										nascache.NumberOfDaysToKeep = (int)v3job.Options.File.FileDirectoryDeleteAge;
+										nascache.NumberOfDaysToKeep = v3job.Options.File.FileDirectoryDeleteAge;
 										break;
 									case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 										nascache.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
@@ -1301,7 +1297,7 @@ namespace UpgraderV3
 										nascache.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;
 										// Same 1,048,576 scaling as the DVD cache: 500 gives
 										// 524,288,000.
-										nascache.SpaceLeftOnDisk = (long)(1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace);
+										nascache.SpaceLeftOnDisk = 1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace;
 										break;
 								}
 							}
@@ -1334,7 +1330,7 @@ namespace UpgraderV3
 							{
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterDays:
 									nascache.Type = BA.BackupDestinations.BackupCacheType.DateRange;
-									nascache.NumberOfDaysToKeep = (int)v3job.Options.File.FileDirectoryDeleteAge;
+									nascache.NumberOfDaysToKeep = v3job.Options.File.FileDirectoryDeleteAge;
 									break;
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 									nascache.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
@@ -1343,7 +1339,7 @@ namespace UpgraderV3
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterSpaceAvailable:
 									nascache.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;
 									// Same 1,048,576 scaling: 500 gives 524,288,000.
-									nascache.SpaceLeftOnDisk = (long)(1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace);
+									nascache.SpaceLeftOnDisk = 1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace;
 									break;
 							}
 
@@ -1361,14 +1357,13 @@ namespace UpgraderV3
 						}
 						break;
 					case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileNamingMethodEnum.WeeklyScheme:
-						BA.BackupSchemes.DailyBackupScheme nassscheme1 = this.GetAppropriateBackupScheme(nasdestination.GetBackupSchemes(), v3job);
-						nasdestination.BackupScheme = nassscheme1;
+						nasdestination.BackupScheme = this.GetAppropriateBackupScheme(nasdestination.GetBackupSchemes(), v3job);
 						break;
 				}
 
 				v4job.Destination = nasdestination;
 
-				if (v3job.Options.File.FileCompress == true && v3job.Options.File.FileCompress == true)
+				if (v3job.Options.File.FileCompress == true)
 				{
 					BA.BackupEngines.NTBackup.NTBackupEngine ntEngine = v4job.BackupEngine as BA.BackupEngines.NTBackup.NTBackupEngine;
 					ntEngine.CompressionOptions.UseCompression = true;
@@ -1438,7 +1433,7 @@ namespace UpgraderV3
 							{
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterDays:
 									localcache.Type = BA.BackupDestinations.BackupCacheType.DateRange;
-									localcache.NumberOfDaysToKeep = (int)v3job.Options.File.FileDirectoryDeleteAge;
+									localcache.NumberOfDaysToKeep = v3job.Options.File.FileDirectoryDeleteAge;
 									break;
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 									localcache.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
@@ -1447,7 +1442,7 @@ namespace UpgraderV3
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterSpaceAvailable:
 									localcache.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;
 									// Same 1,048,576 scaling: 500 gives 524,288,000.
-									localcache.SpaceLeftOnDisk = (long)(1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace);
+									localcache.SpaceLeftOnDisk = 1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace;
 									break;
 							}
 						}
@@ -1477,7 +1472,7 @@ namespace UpgraderV3
 							{
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterDays:
 									localcache1.Type = BA.BackupDestinations.BackupCacheType.DateRange;
-									localcache1.NumberOfDaysToKeep = (int)v3job.Options.File.FileDirectoryDeleteAge;
+									localcache1.NumberOfDaysToKeep = v3job.Options.File.FileDirectoryDeleteAge;
 									break;
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 									localcache1.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
@@ -1486,7 +1481,7 @@ namespace UpgraderV3
 								case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterSpaceAvailable:
 									localcache1.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;
 									// Same 1,048,576 scaling: 500 gives 524,288,000.
-									localcache1.SpaceLeftOnDisk = (long)(1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace);
+									localcache1.SpaceLeftOnDisk = 1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace;
 									break;
 							}
 
@@ -1504,8 +1499,7 @@ namespace UpgraderV3
 						}
 						break;
 					case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileNamingMethodEnum.WeeklyScheme:
-						BA.BackupSchemes.DailyBackupScheme localscheme2 = this.GetAppropriateBackupScheme(localdestination.GetBackupSchemes(), v3job);
-						localdestination.BackupScheme = localscheme2;
+						localdestination.BackupScheme = this.GetAppropriateBackupScheme(localdestination.GetBackupSchemes(), v3job);
 						break;
 				}
 
@@ -1522,7 +1516,7 @@ namespace UpgraderV3
 						{
 							case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterDays:
 								localdestination.CopyToCache.Type = BA.BackupDestinations.BackupCacheType.DateRange;
-								localdestination.CopyToCache.NumberOfDaysToKeep = (int)v3job.Options.File.FileDirectoryDeleteAge;
+								localdestination.CopyToCache.NumberOfDaysToKeep = v3job.Options.File.FileDirectoryDeleteAge;
 								break;
 							case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterNumberOfBackups:
 								localdestination.CopyToCache.Type = BA.BackupDestinations.BackupCacheType.NumberOfBackups;
@@ -1531,7 +1525,7 @@ namespace UpgraderV3
 							case WelmeVio.VBUtils.SupportedApplications.BackupAssistV3.FileDirectoryDeleteMethodEnum.AfterSpaceAvailable:
 								localdestination.CopyToCache.Type = BA.BackupDestinations.BackupCacheType.HardDiskSpaceRemaining;
 								// Same 1,048,576 scaling, applied to the copy-to cache.
-								localdestination.CopyToCache.SpaceLeftOnDisk = (long)(1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace);
+								localdestination.CopyToCache.SpaceLeftOnDisk = 1024 * 1024 * v3job.Options.File.FileDirectoryDeleteMinimumSpace;
 								break;
 						}
 					}
@@ -1541,7 +1535,7 @@ namespace UpgraderV3
 
 				v4job.Destination = localdestination;
 
-				if (v3job.Options.File.FileCompress == true && v3job.Options.File.FileCompress == true)
+				if (v3job.Options.File.FileCompress == true)
 				{
 					BA.BackupEngines.NTBackup.NTBackupEngine ntEngine = v4job.BackupEngine as BA.BackupEngines.NTBackup.NTBackupEngine;
 					ntEngine.CompressionOptions.UseCompression = true;
@@ -1604,10 +1598,10 @@ namespace UpgraderV3
 			tapedestination.PerformInventory = v3job.Options.Tape.Inventory;
 			// The cast binds before the division, so this is integer division that truncates
 			// toward zero: 150 becomes 2, and anything below 60 becomes 0.
-			tapedestination.PerformInventoryTimeout = (int)v3job.Options.Tape.InventoryTimeout / 60;
+			tapedestination.PerformInventoryTimeout = v3job.Options.Tape.InventoryTimeout / 60;
 			tapedestination.MoveToFreeMedia = v3job.Options.Tape.Free;
 			// Same truncating division as the inventory timeout: 150 becomes 2, 59 becomes 0.
-			tapedestination.MoveToFreeMediaTimeout = (int)v3job.Options.Tape.FreeTimeout / 60;
+			tapedestination.MoveToFreeMediaTimeout = v3job.Options.Tape.FreeTimeout / 60;
 			tapedestination.StartRSMBeforeBackup = v3job.Options.StartRSM;
 
 			{
@@ -1661,15 +1655,15 @@ namespace UpgraderV3
 				// CheckForCustomisations may then raise the custom-scheme notice.
 				if (tapescheme is BA.BackupSchemes.GenericDailyNWeekly && v3job.SchemeProgID.ToLower().Contains(".dailynweekly"))
 				{
-					BA.BackupSchemes.GenericDailyNWeekly dailyNWeece = tapescheme as BA.BackupSchemes.GenericDailyNWeekly;
-					dailyNWeece.WeeklyParameters.NumWeeks = (int)v3job.SchemeOptions.DailyNWeeklyNumber;
-					dailyNWeece.WeeklyParameters.StartDateTime = v3job.SchemeOptions.DailyNWeeklyStart.Date;
+					BA.BackupSchemes.GenericDailyNWeekly dailyNWeekly = tapescheme as BA.BackupSchemes.GenericDailyNWeekly;
+					dailyNWeekly.WeeklyParameters.NumWeeks = v3job.SchemeOptions.DailyNWeeklyNumber;
+					dailyNWeekly.WeeklyParameters.StartDateTime = v3job.SchemeOptions.DailyNWeeklyStart.Date;
 					// The v3 day number is shifted down by one to fit DayOfWeek, where Sunday is
 					// 0. So v3 1 becomes Sunday and v3 7 becomes Saturday. A v3 value of 0 would
 					// give -1, which is not a named DayOfWeek.
-					dailyNWeece.WeeklyParameters.WeeklyDay = (DayOfWeek)((int)v3job.SchemeOptions.DailyNWeeklyDay - 1);
+					dailyNWeekly.WeeklyParameters.WeeklyDay = (DayOfWeek)(v3job.SchemeOptions.DailyNWeeklyDay - 1);
 
-					backupScheme = dailyNWeece;
+					backupScheme = dailyNWeekly;
 					backupScheme.Schedule.BackupTime = v3job.BackupTime.TimeOfDay;
 					backupScheme.Schedule.BackupDays = v3job.SchemeOptions.DailyNWeeklyBackupDays;
 
@@ -1685,11 +1679,11 @@ namespace UpgraderV3
 				// "ynweek", not ".nweek", so a DailyNWeekly ProgID never matches this test.
 				if (tapescheme is BA.BackupSchemes.GenericNWeekDaily && v3job.SchemeProgID.ToLower().Contains(".nweek"))
 				{
-					BA.BackupSchemes.GenericNWeekDaily nWeece = tapescheme as BA.BackupSchemes.GenericNWeekDaily;
-					nWeece.WeeklyParameters.NumWeeks = (int)v3job.SchemeOptions.NWeekNumber;
-					nWeece.WeeklyParameters.StartDateTime = v3job.SchemeOptions.NWeekStart.Date;
+					BA.BackupSchemes.GenericNWeekDaily nWeekDaily = tapescheme as BA.BackupSchemes.GenericNWeekDaily;
+					nWeekDaily.WeeklyParameters.NumWeeks = v3job.SchemeOptions.NWeekNumber;
+					nWeekDaily.WeeklyParameters.StartDateTime = v3job.SchemeOptions.NWeekStart.Date;
 
-					backupScheme = nWeece;
+					backupScheme = nWeekDaily;
 					backupScheme.Schedule.BackupTime = v3job.BackupTime.TimeOfDay;
 					backupScheme.Schedule.BackupDays = v3job.SchemeOptions.NWeekBackupDays;
 
