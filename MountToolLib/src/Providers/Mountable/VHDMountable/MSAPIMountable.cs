@@ -276,7 +276,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 						{
 							// A different serial means the volume ID now refers to some other
 							// volume. If the serial lookup fails, the drive check below decides.
-							if ((long)Volume.GetVolumeSerialNumber(volume.VolumeID) != volume.VolumeSerialNumber)
+							if (Volume.GetVolumeSerialNumber(volume.VolumeID) != volume.VolumeSerialNumber)
 							{
 								return false;
 							}

@@ -146,7 +146,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
 
 
  
-            int errorCode = (int)Nesic.VHDManager.MountVolume(ref opts);
+            int errorCode = Nesic.VHDManager.MountVolume(ref opts);
             HandleError(errorCode, actionMessage);
         }
 
@@ -166,7 +166,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
             opts.ignoreOpenFiles = 1;
 
 
-            int errorCode = (int)Nesic.VHDManager.UnMountVolume(ref opts);
+            int errorCode = Nesic.VHDManager.UnMountVolume(ref opts);
             HandleError(errorCode, actionMessage);
         }
 
@@ -208,7 +208,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
             parameters.OverWrite = 1; // true;
             parameters.parentName = parentVHDFullPath;
 
-            int errorCode = (int)Nesic.VHDManager.CreateDisk(ref parameters);
+            int errorCode = Nesic.VHDManager.CreateDisk(ref parameters);
             if (errorCode != 0) HandleError(errorCode, actionMessage);
         }
 
@@ -239,7 +239,7 @@ namespace MountToolLib.Providers.Mountable.VHDMountable
             // The cast to UInt64 comes before multiplying, so 4096 MB gives 4,294,967,296 bytes
             // without int overflow.
             parameters.DiskSize = ((UInt64)MB) * 1024 * 1024;
-            int errorCode = (int)Nesic.VHDManager.CreateDisk(ref parameters);
+            int errorCode = Nesic.VHDManager.CreateDisk(ref parameters);
             if (errorCode != 0) HandleError(errorCode, actionMessage);
         }
 

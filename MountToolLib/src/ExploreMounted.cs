@@ -13,14 +13,14 @@ namespace MountToolLib
 		{
 			// Important to use the version already installed on the OS instead of the one in the root of the System Disk
 			// When using Win 10 explorer.exe in the root of the drive caused a crash.
-			const string YOU_SHOULD_KILL_EXPLORER_FROM_TASK_MANAGER = "explorer.exe";
+			const string EXPLORER_EXE = "explorer.exe";
 			string sysDir = Environment.SystemDirectory;
 			// Checks the system directory and its parent, e.g. "C:\Windows\System32" and
 			// "C:\Windows". The trailing backslash is trimmed so that the parent is found.
-			if (File.Exists(Path.Combine(sysDir, YOU_SHOULD_KILL_EXPLORER_FROM_TASK_MANAGER)) 
-				|| File.Exists(Path.Combine(Path.GetDirectoryName(sysDir.TrimEnd('\\')), YOU_SHOULD_KILL_EXPLORER_FROM_TASK_MANAGER)))
+			if (File.Exists(Path.Combine(sysDir, EXPLORER_EXE)) 
+				|| File.Exists(Path.Combine(Path.GetDirectoryName(sysDir.TrimEnd('\\')), EXPLORER_EXE)))
 			{
-				Process.Start(YOU_SHOULD_KILL_EXPLORER_FROM_TASK_MANAGER, PathToBrowse);
+				Process.Start(EXPLORER_EXE, PathToBrowse);
 				return;
 			}
 

@@ -246,17 +246,17 @@ namespace MountToolLib.Services
             List<DriveLetter> ret = vssInfo.GetDevicePathsWithImages();
             if (searchRemovableMedia)
             {
-                bool restSort = false;
+                bool needsSort = false;
                 foreach (DriveLetter dl in VHDBackupHelper.GetRemovableDrivesWithImages())
                 {
                     if (!ret.Contains(dl))
                     {
                         ret.Add(dl);
-                        restSort = true;
+                        needsSort = true;
                     }
                 }
                 // Sorting is only needed when removable drives were appended after the VSS list.
-                if (restSort)
+                if (needsSort)
                     ret.Sort();
             }
             return ret;

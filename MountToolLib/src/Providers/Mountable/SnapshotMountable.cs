@@ -242,7 +242,7 @@ namespace MountToolLib.Providers.Mountable
 			}
 
 			IVssQuery vssQuery = VssFactory.CreateForQuery();
-			if ((int)this.GetMountStatus(this.ExposedPath, true) > 2)
+			if (this.GetMountStatus(this.ExposedPath, true) > MountStatusIs.PathExists)
 			{
 				vssQuery.UnexposeSnapshot(this.snapshotGuid);
 			}
