@@ -314,7 +314,7 @@ namespace WelmeVio.RSM
     public int Inventory()
     {
       // A 65000 ms wait after the fixed 10 s pause, so up to about 75 s in total.
-      return Inventory(65000);
+      return Inventory(RSMWrapper.MAX_WAIT_TIME);
     }
 
 

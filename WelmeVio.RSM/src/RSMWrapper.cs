@@ -167,7 +167,7 @@ namespace WelmeVio.RSM
 					}
 				}
 			}
-			throw new Exceptions.RSMException(4312, "Library not found");
+			throw new Exceptions.RSMException((int)APIErrors.ERROR_OBJECT_NOT_FOUND, "Library not found");
 		}
 
 		#region Library Requests
@@ -207,7 +207,7 @@ namespace WelmeVio.RSM
 				}
 			}
 			LogDebug(NoTapeErrorText);
-			throw new Exceptions.RSMException(4312, "No tape found in drive");
+			throw new Exceptions.RSMException((int)APIErrors.ERROR_OBJECT_NOT_FOUND, "No tape found in drive");
 		}
 
 		public Guid[] GetPhysicalMediaInDrives() {
