@@ -212,8 +212,7 @@ namespace WelmeVio.RSM
 
 		public Guid[] GetPhysicalMediaInDrives() {
 			ArrayList tapes = new ArrayList();
-			Guid[] arrTapes = null;
-			arrTapes = GetPhysicalMediaGuids();
+			Guid[] arrTapes = GetPhysicalMediaGuids();
 			foreach (Guid tape in arrTapes) {
 				PhysicalMediaInfo physInfo = GetPhysicalMediaInfoByGuid(tape);
 				if (physInfo.LocationType == LocationTypes.NTMS_LOCATION_DRIVE) {
@@ -277,7 +276,6 @@ namespace WelmeVio.RSM
 			DriveTypeInfo typeInfo;
 			foreach (Guid driveGuid in drives) {
 				//get the drive info by guid
-				driveInfo = new DriveInfo();
 				driveInfo = GetDriveInfoByGuid(driveGuid);
 				//get the type of the drive by drive type guid
 				typeInfo = GetDriveTypeInfoByGuid(driveInfo.DriveType);
@@ -295,18 +293,18 @@ namespace WelmeVio.RSM
 		/// </summary>
 		public Guid[] GetAllFullTapeDrives() {
 			Guid[] drives = GetAllTapeDrives();
-			ArrayList emptyTapeDrives = new ArrayList();
+			ArrayList fullTapeDrives = new ArrayList();
 			DriveInfo driveInfo;
 
 			foreach (Guid driveGuid in drives) {
 				driveInfo = GetDriveInfoByGuid(driveGuid);
 				LogEvent(EventLevel.Debug, String.Format(FullTapeDrivesText, driveInfo.SzName.ToString(), driveInfo.State.ToString()));
 				if (driveInfo.State == NtmsDriveState.NTMS_DRIVESTATE_MOUNTED) {
-					emptyTapeDrives.Add(driveGuid);
+					fullTapeDrives.Add(driveGuid);
 				}
 			}
 
-			return GuidArrayFromArrayList(emptyTapeDrives);
+			return GuidArrayFromArrayList(fullTapeDrives);
 		}
 		#endregion
 
@@ -653,7 +651,6 @@ namespace WelmeVio.RSM
 
 			Guid tape = new Guid();
 			//first get the tape inside the drive!
-			int ret = -2;
 			try {
 				tape = GetPhysicalMediaByDrive(driveGuid);
 			} catch (Exceptions.RSMException ex) {
@@ -666,8 +663,7 @@ namespace WelmeVio.RSM
 				LogError(ErrorLevel.Alert, LogCategory.WarningNoTapeFoundInDriveToEject, string.Format(NoTapeFoundToEject, driveGuid.ToString()));
 				return -3;
 			}
-			ret = EjectByPhysicalMedia(tape);
-			return ret;
+			return EjectByPhysicalMedia(tape);
 		}
 
 		/// <summary>
@@ -740,11 +736,10 @@ namespace WelmeVio.RSM
 			lastRequestTime = GetCurrentSystemTime();
 			int ret = -2;
 			try {			
-				int WaitTimeMS = MOUNT_WAIT_TIME;
 				LogEvent(EventLevel.Debug, string.Format(StartingMountText, logicalGuid, driveGuid));
 				// With an unbounded wait, this call blocks the calling thread until the mount
 				// finishes or fails.
-				ret = Calls.MountNtmsMedia(SessionHandle, ref logicalGuid, ref driveGuid, 1, NtmsMountOptions.NTMS_MOUNT_ERROR_OFFLINE, NtmsMountPriority.NTMS_PRIORITY_DEFAULT, WaitTimeMS, IntPtr.Zero);
+				ret = Calls.MountNtmsMedia(SessionHandle, ref logicalGuid, ref driveGuid, 1, NtmsMountOptions.NTMS_MOUNT_ERROR_OFFLINE, NtmsMountPriority.NTMS_PRIORITY_DEFAULT, MOUNT_WAIT_TIME, IntPtr.Zero);
 			} catch (Exception ex) {
 				NTMSErrorHandler.ExceptionHandler(CFunction.Mount, ex);
 			}
@@ -921,16 +916,14 @@ namespace WelmeVio.RSM
 
 		private int EnableObject(Guid objGuid, NtmsObjectsTypes type) {
 			LogEvent(EventLevel.Debug, String.Format(EnableObjectText, type.ToString(), objGuid.ToString()));
-			int ret = -2;
-			ret = Calls.EnableNtmsObject(SessionHandle, type, ref objGuid);
+			int ret = Calls.EnableNtmsObject(SessionHandle, type, ref objGuid);
 			NTMSErrorHandler.ResultHandler(ret, CFunction.Enable);
 			return ret;
 		}
 
 		private int DisableObject(Guid objGuid, NtmsObjectsTypes type) {
 			LogEvent(EventLevel.Debug, String.Format(DisableObjectText, type.ToString(), objGuid.ToString()));
-			int ret = -2;
-			ret = Calls.DisableNtmsObject(SessionHandle, type, ref objGuid);
+			int ret = Calls.DisableNtmsObject(SessionHandle, type, ref objGuid);
 			NTMSErrorHandler.ResultHandler(ret, CFunction.Disable);
 			return ret;
 		}

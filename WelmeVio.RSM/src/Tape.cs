@@ -210,11 +210,9 @@ namespace WelmeVio.RSM
         return -1;
       }
 
-      int nReturn = -1;
-
       // The first attempt addresses the tape by guid as a physical media object. Any nonzero code
       // triggers the retry by name.
-      nReturn = this.mySession.EjectTape(guid, NtmsObjectsTypes.NTMS_PHYSICAL_MEDIA);
+      int nReturn = this.mySession.EjectTape(guid, NtmsObjectsTypes.NTMS_PHYSICAL_MEDIA);
 
       if (nReturn != 0)
       {
